@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace ElroVio;
 
 /// <summary>Yalnızca M-Storage kimliği (eski AlreTro artefaktları okuma/migrasyon için ayrı).</summary>

@@ -204,7 +204,7 @@ public static class BorcAlacakRaporHelper
                     CariEkstreHelper.GetManuelBorcAcikDilimler(c.Id)
                         .Where(d => aralikBas == null && aralikBit == null
                                     || (d.Tarih >= (aralikBas ?? DateTime.MinValue) && d.Tarih <= (aralikBit ?? DateTime.MaxValue)))
-                        .Select(d => (d.Tarih, d.Tutar)));
+                        .Select(d => (d.Tarih, d.Kalan)));
             }
 
             // Accounts with nothing open on either side get no row.

@@ -104,7 +104,7 @@ VALUES (@cari, @log, @tip, @miktar, @odeme, @aciklama, @created)";
             var odemeStr = string.IsNullOrWhiteSpace(odemeTipi) ? "—" : odemeTipi.Trim();
             var aciklamaStr = string.IsNullOrWhiteSpace(aciklama) ? "—" : aciklama.Trim();
             var detayMesaj = $"{tipLabel}: {miktarStr} (Ödeme: {odemeStr}) • Açıklama: {aciklamaStr}";
-            LogHelper.LogCreate(loginfo.Value.UserId, loginfo.Value.UserName, "CARI_EKSTRE",
+            LogHelper.LogCreate(loginfo.Value.UserId, loginfo.Value.Username, "CARI_EKSTRE",
                 cariId <= 0 || cariId > int.MaxValue ? null : (int?)cariId, cariBireysel,
                 new
                 {
@@ -544,7 +544,7 @@ WHERE id = @id AND cari_id = @cari";
             // Log failures are ignored, so a completed update still returns true.
             try
             {
-                LogHelper.LogUpdate(loginfo.Value.UserId, loginfo.Value.UserName, "CARI_EKSTRE",
+                LogHelper.LogUpdate(loginfo.Value.UserId, loginfo.Value.Username, "CARI_EKSTRE",
                     cariId <= 0 || cariId > int.MaxValue ? null : (int?)cariId, cariBireysel,
                     new
                     {
@@ -601,7 +601,7 @@ WHERE id = @id AND cari_id = @cari";
             var ic = CultureInfo.GetCultureInfo("tr-TR");
             try
             {
-                LogHelper.LogDelete(loginfo.Value.UserId, loginfo.Value.UserName, "CARI_EKSTRE",
+                LogHelper.LogDelete(loginfo.Value.UserId, loginfo.Value.Username, "CARI_EKSTRE",
                     cariId <= 0 || cariId > int.MaxValue ? null : (int?)cariId, cariBireysel,
                     new
                     {

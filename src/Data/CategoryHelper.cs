@@ -44,7 +44,7 @@ public static class CategoryHelper
             {
                 try
                 {
-                    LogHelper.LogCreate(logUser.Value.UserId, logUser.Value.FullName, "CATEGORY", null, name.Trim(),
+                    LogHelper.LogCreate(logUser.Value.UserId, logUser.Value.Username, "CATEGORY", null, name.Trim(),
                         new { name }, $"Kategori oluşturuldu: {name}");
                 }
                 catch
@@ -83,7 +83,7 @@ public static class CategoryHelper
                 {
                     try
                     {
-                        LogHelper.LogUpdate(logUser.Value.UserId, logUser.Value.FullName, "CATEGORY", (int)id,
+                        LogHelper.LogUpdate(logUser.Value.UserId, logUser.Value.Username, "CATEGORY", (int)id,
                             old.Name, new { name = old.Name }, new { name }, $"Kategori güncellendi: {old.Name} → {name}");
                     }
                     catch
@@ -135,7 +135,7 @@ public static class CategoryHelper
             {
                 try
                 {
-                    LogHelper.LogDelete(logUser.Value.UserId, logUser.Value.FullName, "CATEGORY", (int)id, old.Name,
+                    LogHelper.LogDelete(logUser.Value.UserId, logUser.Value.Username, "CATEGORY", (int)id, old.Name,
                         new { name = old.Name }, $"Kategori silindi: {old.Name}");
                 }
                 catch

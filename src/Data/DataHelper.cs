@@ -271,12 +271,12 @@ LIMIT @take";
             // maxItems.
             while (list.Count < maxItems) {
                 var (ok, rows, total) = await RemoteApiService.GetLogsAsync(
-                    entityId: null,
+                    userId: null,
                     actionType: "CREATE",
-                    username: null,
-                    from: null,
-                    to: null,
-                    searchText: null,
+                    entityType: null,
+                    startDate: null,
+                    endDate: null,
+                    search: null,
                     skip: skip,
                     take: take);
                 if (!ok || rows == null || rows.Count == 0)
@@ -412,7 +412,7 @@ LIMIT @take";
                         satirDeclared++;
                     }
                 }
-                // satir_sayisi is used only when no line was kept, so LineCount can exceed the
+                // satir_sayisi is used only when no line was kept, so ToplamUrunAdedi can exceed the
                 // number of lines in Satirlar.
                 if (satirDeclared == 0 && root.TryGetProperty("satir_sayisi", out var sc) && sc.ValueKind == JsonValueKind.Number)
                     satirDeclared = sc.GetInt32();
@@ -424,15 +424,15 @@ LIMIT @take";
                     CreatedAt: createdAt,
                     Username: string.IsNullOrWhiteSpace(username) ? "—" : username.Trim(),
                     CariId: cId,
-                    CariAdi: musteri,
+                    MusteriAdi: musteri,
                     OdemeTuru: odeme,
                     KdvDahil: kdvDahil,
                     AraToplam: Math.Round(araToplam, 2),
-                    Kdv: Math.Round(kdv, 2),
-                    Genel: Math.Round(genel, 2),
+                    KdvTutari: Math.Round(kdv, 2),
+                    GenelToplam: Math.Round(genel, 2),
                     IndirimMiktari: Math.Round(indirimTutari, 2),
-                    IndirimliGenel: Math.Round(indirimliGenel, 2),
-                    LineCount: satirDeclared,
+                    IndirimliToplam: Math.Round(indirimliGenel, 2),
+                    ToplamUrunAdedi: satirDeclared,
                     Satirlar: lines);
             }
             catch {

@@ -1,4 +1,3 @@
-using O_GM.Modules.GittiGidiyor_GW; // AdoNetExtensions (AddWithValue)
 using ElroVio.Helpers;
 using System;
 using System.Collections.Generic;

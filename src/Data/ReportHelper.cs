@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using System.Text.Json;
-using ElroVio.Core;
 
 namespace ElroVio.Data;
 
@@ -209,7 +208,7 @@ public static class ReportHelper
             satisDegisim = YuzdeDegisim(simdiki.ToplamSatisTutar, onceki.ToplamSatisTutar);
         }
 
-        var (finance, _, _) = BorcAlacakRaporHelper.Hesapla(aralikBas, aralikBit);
+        var (finance, _) = BorcAlacakRaporHelper.Hesapla(aralikBas, aralikBit);
 
         return new GenelRaporOzet(
             Math.Round(simdiki.ToplamTeklifTutar, 2),

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Data.Common;
 using System.Globalization;
 using Npgsql;

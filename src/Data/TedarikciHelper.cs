@@ -197,7 +197,7 @@ namespace ElroVio.Data
                         {
                             try
                             {
-                                LogHelper.LogCreate(logUser.Value.UserId, logUser.Value.UserName, "CARI", (int)id, unvan.Trim(), new { unvan = unvan.Trim(), adres = adres?.Trim(), telefon = telefon?.Trim(), cari_tipi = tip, kisa_ad = kisaAd?.Trim(), email = email?.Trim(), para_birimi = pb }, $"Cari oluşturuldu: {unvan.Trim()}");
+                                LogHelper.LogCreate(logUser.Value.UserId, logUser.Value.Username, "CARI", (int)id, unvan.Trim(), new { unvan = unvan.Trim(), adres = adres?.Trim(), telefon = telefon?.Trim(), cari_tipi = tip, kisa_ad = kisaAd?.Trim(), email = email?.Trim(), para_birimi = pb }, $"Cari oluşturuldu: {unvan.Trim()}");
                             }
                             catch { }
                         }
@@ -249,7 +249,7 @@ namespace ElroVio.Data
                                 {
                                     var oldValues = new { oldKayit.Unvan, oldKayit.Adres, oldKayit.Telefon, oldKayit.ParaBirimi };
                                     var newValues = new { unvan = unvan.Trim(), adres = adres?.Trim(), telefon = telefon?.Trim(), cari_tipi = tip, kisa_ad = kisaAd?.Trim(), email = email?.Trim(), para_birimi = pb };
-                                    LogHelper.LogUpdate(logUser.Value.UserId, logUser.Value.UserName, "CARI", (int)id, oldKayit.Unvan, oldValues, newValues, $"Cari güncellendi: {oldKayit.Unvan}");
+                                    LogHelper.LogUpdate(logUser.Value.UserId, logUser.Value.Username, "CARI", (int)id, oldKayit.Unvan, oldValues, newValues, $"Cari güncellendi: {oldKayit.Unvan}");
                                 }
                                 catch { }
                             }
@@ -304,7 +304,7 @@ namespace ElroVio.Data
                             {
                                 try
                                 {
-                                    LogHelper.LogDelete(logUser.Value.UserId, logUser.Value.UserName, "CARI", (int)id, cari.Unvan, new { cari.Unvan, cari.Adres, cari.Telefon }, $"Cari silindi: {cari.Unvan}");
+                                    LogHelper.LogDelete(logUser.Value.UserId, logUser.Value.Username, "CARI", (int)id, cari.Unvan, new { cari.Unvan, cari.Adres, cari.Telefon }, $"Cari silindi: {cari.Unvan}");
                                 }
                                 catch { }
                             }

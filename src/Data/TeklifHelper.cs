@@ -259,7 +259,7 @@ WHERE q.id = @id";
             // save. Errors in the product or tax lookups above still propagate.
             try
             {
-                LogHelper.LogCreate(ctx.Value.UserId, ctx.Value.UserName, "QUOTE", (int?)quoteId, musteriAdi.Trim(), newValue, $"Teklif oluşturuldu: {musteriAdi} ({lineSnapshots.Count} kalem)");
+                LogHelper.LogCreate(ctx.Value.UserId, ctx.Value.Username, "QUOTE", (int?)quoteId, musteriAdi.Trim(), newValue, $"Teklif oluşturuldu: {musteriAdi} ({lineSnapshots.Count} kalem)");
             }
             catch { }
         }
@@ -352,7 +352,7 @@ WHERE q.id = @id";
             
             try
             {
-                LogHelper.LogUpdate(ctx.Value.UserId, ctx.Value.UserName, "QUOTE", (int?)quoteId, oldQuote.MusteriAdi, oldValue, newValue, 
+                LogHelper.LogUpdate(ctx.Value.UserId, ctx.Value.Username, "QUOTE", (int?)quoteId, oldQuote.MusteriAdi, oldValue, newValue, 
                     $"Teklif güncellendi: {musteriAdi} ({oldLineSnapshots.Count}→{newLineSnapshots.Count} kalem)");
             }
             catch { }
@@ -471,7 +471,7 @@ WHERE q.id = @id";
                 var odemeSuffix = yeniDurum == "Tamamlandı" && yeniTamamlanmaOdeme.HasValue ? " (" + OdemeTuruMetni(yeniTamamlanmaOdeme) + ")" : "";
                 // The sale reference is added only for a positive sale id.
                 var satisSuffix = saleLogId.HasValue && saleLogId.GetValueOrDefault() > 0 ? $" → Satış #{saleLogId}" : "";
-                LogHelper.LogUpdate(ctx.Value.UserId, ctx.Value.UserName, "QUOTE", (int?)quoteId, oldQuote.MusteriAdi, eskiDeger, yeniDeger, $"Teklif durumu: {oldQuote.Durum} → {yeniDurum}{odemeSuffix}{satisSuffix} (#{quoteId} {oldQuote.MusteriAdi})");
+                LogHelper.LogUpdate(ctx.Value.UserId, ctx.Value.Username, "QUOTE", (int?)quoteId, oldQuote.MusteriAdi, eskiDeger, yeniDeger, $"Teklif durumu: {oldQuote.Durum} → {yeniDurum}{odemeSuffix}{satisSuffix} (#{quoteId} {oldQuote.MusteriAdi})");
             }
             catch { }
         }
@@ -544,7 +544,7 @@ WHERE q.id = @id";
                         indirimli_toplam = iskonto
                     };
                     
-                    LogHelper.LogDelete(ctx.Value.UserId, ctx.Value.UserName, "QUOTE", (int?)id, quoteInfo.MusteriAdi, oldValue, $"Teklif silindi: {quoteInfo.MusteriAdi} ({lineSnapshots.Count} kalem)");
+                    LogHelper.LogDelete(ctx.Value.UserId, ctx.Value.Username, "QUOTE", (int?)id, quoteInfo.MusteriAdi, oldValue, $"Teklif silindi: {quoteInfo.MusteriAdi} ({lineSnapshots.Count} kalem)");
                 }
                 catch { }
             }

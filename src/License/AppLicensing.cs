@@ -1,7 +1,6 @@
 using Microsoft.Data.Sqlite;
 using ElroVio.License;
 using ElroVio.Services;
-using MtStorage.Data;
 using System;
 using System.Collections.Generic;
 using System.IO;

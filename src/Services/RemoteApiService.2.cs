@@ -78,7 +78,7 @@ namespace ElroVio.Services
             }
 
             return new SatisSepetDto(
-                logId,
+                (int)logId,
                 createdAt,
                 username,
                 cariId,
@@ -420,7 +420,7 @@ namespace ElroVio.Services
                     // keeps the row with the fallback colour instead of failing the whole feed.
                     try
                     {
-                        var converted = System.Windows.Media.ColorConverter.ConvertFromString(bcv(element, "accent"));
+                        var converted = System.Windows.Media.ColorConverter.ConvertFromString(GetJsonStrFlexible(element, "accent"));
                         if (converted is System.Windows.Media.Color c)
                             color = c;
                     }
@@ -428,12 +428,12 @@ namespace ElroVio.Services
 
                     // The last three arguments are constants for every row built here.
                     list.Add(new DashboardNotificationRowItem(
-                        bcv(element, "key"),
+                        GetJsonStrFlexible(element, "key"),
                         when,
-                        bcv(element, "title"),
-                        bcv(element, "description"),
-                        bcv(element, "metaLine"),
-                        bcv(element, "glyph"),
+                        GetJsonStrFlexible(element, "title"),
+                        GetJsonStrFlexible(element, "description"),
+                        GetJsonStrFlexible(element, "metaLine"),
+                        GetJsonStrFlexible(element, "glyph"),
                         color,
                         true,
                         false,

@@ -221,15 +221,15 @@ public static partial class RemoteApiService
             using var doc = System.Text.Json.JsonDocument.Parse(json);
             var root = doc.RootElement;
             // A missing field or any value kind other than number or string counts as 0.
-            decimal GetDec(string name)
+            double GetDec(string name)
             {
                 if (root.TryGetProperty(name, out var p))
                 {
-                    if (p.ValueKind == System.Text.Json.JsonValueKind.Number) return p.GetDecimal();
+                    if (p.ValueKind == System.Text.Json.JsonValueKind.Number) return p.GetDouble();
                     // Text values are also accepted. Commas become dots before an
                     // invariant-culture parse, so "1234,5" reads as 1234.5, while "1.234,56"
                     // becomes "1.234.56", fails to parse and yields 0.
-                    if (p.ValueKind == System.Text.Json.JsonValueKind.String) { var s = p.GetString(); return decimal.TryParse(s?.Trim()?.Replace(",", ".") ?? "0", System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0; }
+                    if (p.ValueKind == System.Text.Json.JsonValueKind.String) { var s = p.GetString(); return double.TryParse(s?.Trim()?.Replace(",", ".") ?? "0", System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0; }
                 }
                 return 0;
             }

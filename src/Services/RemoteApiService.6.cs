@@ -24,33 +24,7 @@ public static partial class RemoteApiService
             using var doc = JsonDocument.Parse(json);
             var list = new List<ProductInfo>();
             foreach (var el in doc.RootElement.EnumerateArray())
-            {
-                // A missing barkod becomes an empty string. A barkod that is present but not a
-                // string throws, and that fails the whole list.
-                var barkod = el.TryGetProperty("barkod", out var bEl) ? bEl.GetString() ?? "" : "";
-                Func<string, string?> Str = k => el.TryGetProperty(k, out var e) ? e.GetString() : null;
-                // A missing or non-numeric quantity or price reads as 0, so it cannot be told
-                // apart from a real zero.
-                Func<string, double> Dbl = k => el.TryGetProperty(k, out var e) && e.ValueKind == System.Text.Json.JsonValueKind.Number ? e.GetDouble() : 0;
-                // The ids stay null when missing or non-numeric, unlike the amounts, so "no
-                // category" stays distinct from id 0.
-                Func<string, long?> LongOrNull = k => el.TryGetProperty(k, out var e) && e.ValueKind == System.Text.Json.JsonValueKind.Number ? e.GetInt64() : null;
-                Func<string, int?> IntOrNull = k => el.TryGetProperty(k, out var e) && e.ValueKind == System.Text.Json.JsonValueKind.Number ? e.GetInt32() : null;
-                var seri = new System.Collections.Generic.List<string>();
-                // Only string entries are kept. Other kinds of entry are skipped, so the list can
-                // be shorter than the server's array.
-                if (el.TryGetProperty("seri_numaralari", out var serisEl) && serisEl.ValueKind == System.Text.Json.JsonValueKind.Array)
-                    foreach (var item in serisEl.EnumerateArray())
-                        if (item.ValueKind == System.Text.Json.JsonValueKind.String) seri.Add(item.GetString() ?? "");
-                list.Add(new ProductInfo(
-                    el.TryGetProperty("id", out var id) ? id.GetInt64() : 0,
-                    barkod,
-                    Str("marka"), Str("model"), Str("aciklama"),
-                    LongOrNull("kategori_id"), IntOrNull("birim_id"), LongOrNull("tedarikci_id"),
-                    Dbl("miktar"), Dbl("min_stok_seviyesi"), Dbl("alis_fiyati"), Dbl("satis_fiyati"),
-                    LongOrNull("vergi_orani_id"), Str("created_at") ?? "", Str("image_path"))
-                    { KategoriAdi = Str("kategori_adi") ?? "", BirimAdi = Str("birim_adi") ?? "", VergiOraniAdi = Str("vergi_orani_adi") ?? "", SeriNumaralari = seri });
-            }
+                list.Add(ParseProductJson(el));
             return (true, list);
         }
         catch { return (false, null); }
@@ -150,16 +124,47 @@ public static partial class RemoteApiService
                     Func<string, double> GetD = k => el.TryGetProperty(k, out var e) && e.ValueKind == JsonValueKind.Number ? e.GetDouble() : 0;
                     Func<string, int> GetI = k => el.TryGetProperty(k, out var e) && e.ValueKind == JsonValueKind.Number ? e.GetInt32() : 0;
                     Func<string, string> GetS = k => el.TryGetProperty(k, out var e) ? (e.GetString() ?? "") : "";
+                    Func<string, DateTime?> GetT = k => el.TryGetProperty(k, out var e) && e.ValueKind == JsonValueKind.String && e.TryGetDateTime(out var t) ? t : null;
                     satirlar.Add(new BorcAlacakSatir(
                         el.TryGetProperty("cari_id", out var cidE) && cidE.ValueKind == JsonValueKind.Number ? cidE.GetInt64() : 0,
                         GetS("cari_kodu"), GetS("unvan"), GetS("cari_tipi"), string.IsNullOrWhiteSpace(GetS("telefon")) ? null : GetS("telefon"),
-                        GetD("alacak_kalan"), GetS("alacak_en_eski"), GetI("alacak_gun"),
-                        GetD("borc_kalan"), GetS("borc_en_eski"), GetI("borc_gun"),
+                        GetD("alacak_kalan"), GetT("alacak_en_eski"), GetI("alacak_gun"),
+                        GetD("borc_kalan"), GetT("borc_en_eski"), GetI("borc_gun"),
                         GetS("alacak_kaynak"), GetS("borc_kaynak"), null));
                 }
             }
             return (true, ozet, satirlar);
         }
         catch { return (false, null, null); }
+    }
+
+    /// <summary>Sunucunun ürün JSON'undan (liste, sayfa ve tek ürün cevapları aynı anahtarlarla) ProductInfo.</summary>
+    private static ProductInfo ParseProductJson(JsonElement el)
+    {
+        // A missing barkod becomes an empty string. A barkod that is present but not a
+        // string throws, and that fails the whole list.
+        var barkod = el.TryGetProperty("barkod", out var bEl) ? bEl.GetString() ?? "" : "";
+        Func<string, string?> Str = k => el.TryGetProperty(k, out var e) ? e.GetString() : null;
+        // A missing or non-numeric quantity or price reads as 0, so it cannot be told
+        // apart from a real zero.
+        Func<string, double> Dbl = k => el.TryGetProperty(k, out var e) && e.ValueKind == System.Text.Json.JsonValueKind.Number ? e.GetDouble() : 0;
+        // The ids stay null when missing or non-numeric, unlike the amounts, so "no
+        // category" stays distinct from id 0.
+        Func<string, long?> LongOrNull = k => el.TryGetProperty(k, out var e) && e.ValueKind == System.Text.Json.JsonValueKind.Number ? e.GetInt64() : null;
+        Func<string, int?> IntOrNull = k => el.TryGetProperty(k, out var e) && e.ValueKind == System.Text.Json.JsonValueKind.Number ? e.GetInt32() : null;
+        var seri = new System.Collections.Generic.List<string>();
+        // Only string entries are kept. Other kinds of entry are skipped, so the list can
+        // be shorter than the server's array.
+        if (el.TryGetProperty("seri_numaralari", out var serisEl) && serisEl.ValueKind == System.Text.Json.JsonValueKind.Array)
+            foreach (var item in serisEl.EnumerateArray())
+                if (item.ValueKind == System.Text.Json.JsonValueKind.String) seri.Add(item.GetString() ?? "");
+        return new ProductInfo(
+            el.TryGetProperty("id", out var id) ? id.GetInt64() : 0,
+            barkod,
+            Str("marka"), Str("model"), Str("aciklama"),
+            LongOrNull("kategori_id"), IntOrNull("birim_id"), LongOrNull("tedarikci_id"),
+            Dbl("miktar"), Dbl("min_stok_seviyesi"), Dbl("alis_fiyati"), Dbl("satis_fiyati"),
+            LongOrNull("vergi_orani_id"), Str("created_at") ?? "", Str("image_path"))
+            { KategoriAdi = Str("kategori_adi") ?? "", BirimAdi = Str("birim_adi") ?? "", VergiOraniAdi = Str("vergi_orani_adi") ?? "", SeriNumaralari = seri };
     }
 }

@@ -175,7 +175,7 @@ public static partial class RemoteApiService
 
             using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             // The cari_id value is accepted either as a number or as a numeric string. KdvDahil is
-            // true only for a literal JSON true. FaturaId is always left null here.
+            // true only for a literal JSON true. SaleLogId is always left null here.
             var root = doc.RootElement;
 
             // TeklifInfo parse
@@ -194,7 +194,7 @@ public static partial class RemoteApiService
                 TamamlanmaOdemeTuru: root.TryGetProperty("tamamlanma_odeme_turu", out var toEl) && toEl.ValueKind == JsonValueKind.Number
                     ? toEl.GetInt32()
                     : (int?)null,
-                FaturaId: null
+                SaleLogId: null
             );
 
             // TeklifLineInfo list parse
@@ -206,7 +206,7 @@ public static partial class RemoteApiService
                 {
                     var line = new TeklifLineInfo(
                         Id: el.TryGetProperty("id", out var lid) ? lid.GetInt64() : 0,
-                        TeklifId: info.Id,
+                        QuoteId: info.Id,
                         ProductId: el.TryGetProperty("product_id", out var pid) ? pid.GetInt64() : 0,
                         Miktar: el.TryGetProperty("miktar", out var mk) && mk.ValueKind == JsonValueKind.Number ? mk.GetDouble() : 0,
                         BirimFiyat: el.TryGetProperty("birim_fiyat", out var bf) && bf.ValueKind == JsonValueKind.Number ? bf.GetDouble() : 0,
@@ -229,4 +229,12 @@ public static partial class RemoteApiService
             return (false, null, null);
         }
     }
+
+    /// <summary>Sayı değilse ya da alan yoksa 0.</summary>
+    private static double GetDouble(JsonElement el, string key)
+        => TryGetOptionalDouble(el, key) ?? 0;
+
+    /// <summary>Sayı değilse ya da alan yoksa null ("birim fiyat yok" sıfır fiyattan ayrı kalır).</summary>
+    private static double? TryGetOptionalDouble(JsonElement el, string key)
+        => el.TryGetProperty(key, out var e) && e.ValueKind == JsonValueKind.Number ? e.GetDouble() : null;
 }

@@ -158,14 +158,10 @@ namespace ElroVio.Services
                 var rowNum = 1;
                 // Rows are numbered from 1 in response order. The counter is captured by the
                 // lambda and advanced once per item as ToList enumerates.
-                var list = jsonUsers.Select(u => new UserInfo
+                var list = jsonUsers.Select(u => new UserInfo(u.Id, u.Username ?? "", u.Role ?? "", u.CreatedAtFormatted ?? "", u.Ad, u.Soyad, u.Telefon)
                 {
-                    Id = u.id,
-                    RowNum = rowNum++,
-                    Username = u.username ?? "",
-                    Role = u.role ?? "",
-                    RoleColor = Brushes.White,
-                    CreatedAt = u.createdAt ?? DateTime.Now,
+                    SiraNo = rowNum++,
+                    IsLicenseUser = u.Id == -1,
                 }).ToList();
                 return (true, list);
             }
@@ -579,106 +575,6 @@ namespace ElroVio.Services
             catch (Exception ex) { return (false, ex.Message); }
         }
 
-        /// <summary>Sunucudan ürün listesini çeker (login gerektirir). Başarılı olursa (true, liste), değilse (false, null).</summary>
-        public static async Task<(bool success, List<ProductInfo> list)> GetProductsAsync()
-        {
-            if (string.IsNullOrEmpty(BaseUrl)) return (false, null);
-            try
-            {
-                var url = BaseUrl + "/api/products";
-                var resp = await GetWithRetryAsync(url);
-                if (resp == null) return (false, null);
-                if (resp.StatusCode == System.Net.HttpStatusCode.Forbidden) return (false, null);
-                if (!resp.IsSuccessStatusCode) return (false, null);
-                var json = await resp.Content.ReadAsStringAsync();
-                var opts = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-                var jsonList = JsonSerializer.Deserialize<List<JsonProduct>>(json, opts);
-                if (jsonList == null) return (true, new List<ProductInfo>());
-                // Only a faturaliMi value of 1 counts as invoiced. Image fields are null and
-                // toptanKar is 0 here. This mapping matches the paged version, so change both
-                // together.
-                var list = jsonList.Select(j => new ProductInfo(
-                    rowNumber: j.rowNumber,
-                    urunID: j.urunID,
-                    urunKategori: j.urunKategori ?? "",
-                    urunAd: j.urunAd ?? "",
-                    urunUretici: j.urunUretici ?? "",
-                    urunBirim: j.urunBirim ?? "",
-                    urunFiyat: j.urunFiyat,
-                    toptanFiyat: j.toptanFiyat,
-                    urunStok: j.urunStok,
-                    stokMinUyari: j.stokMinUyari,
-                    urunKdv: j.urunKdv,
-                    unvanKodu: j.unvanKodu,
-                    kayitTarihi: j.createdAt,
-                    kayitEden: j.kayitEden,
-                    faturaAlisFiyati: j.faturaAlisFiyati,
-                    faturaliMi: j.faturaliMi == 1,
-                    imageFileName: null,
-                    imagePath: null,
-                    totalMaliyet: j.totalMaliyet,
-                    toptanKar: 0m,
-                    efektifMaliyet: j.efektifMaliyet,
-                    altPara: j.altPara ?? "",
-                    urunImageBlurHash: j.urunImageBlurHash)).ToList();
-                return (true, list);
-            }
-            catch { return (false, null); }
-        }
-
-        /// <summary>Ağdaki sunucuya GET /api/products?skip=&amp;take= ile ürün listesi. Başarılı olursa (true, sayfa, toplam).</summary>
-        public static async Task<(bool success, List<ProductInfo> list, int total)> GetProductsPagedAsync(int skip, int take, string arama = null, bool light = true)
-        {
-            if (string.IsNullOrEmpty(BaseUrl)) return (false, null, 0);
-            try
-            {
-                // A negative skip becomes 0, and take is clamped to 1..2000. For example, take
-                // 5000 sends 2000 and take 0 sends 1.
-                var path = $"{BaseUrl}/api/products?skip={Math.Max(0, skip)}&take={Math.Clamp(take, 1, 2000)}";
-                if (!string.IsNullOrWhiteSpace(arama))
-                    path += "&arama=" + Uri.EscapeDataString(arama.Trim());
-                // The light flag is added by default.
-                if (light)
-                    path += "&light=1";
-                var resp = await GetWithRetryAsync(path);
-                if (resp == null) return (false, null, 0);
-                if (resp.StatusCode == System.Net.HttpStatusCode.Forbidden) return (false, null, 0);
-                if (!resp.IsSuccessStatusCode) return (false, null, 0);
-                var json = await resp.Content.ReadAsStringAsync();
-                var opts = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-                var page = JsonSerializer.Deserialize<PagedResult<JsonProduct>>(json, opts);
-                // A missing Items array gives an empty page with total 0, even if the reply
-                // carries a Total.
-                if (page?.Items == null) return (true, new List<ProductInfo>(), 0);
-                var list = page.Items.Select(j => new ProductInfo(
-                    rowNumber: j.rowNumber,
-                    urunID: j.urunID,
-                    urunKategori: j.urunKategori ?? "",
-                    urunAd: j.urunAd ?? "",
-                    urunUretici: j.urunUretici ?? "",
-                    urunBirim: j.urunBirim ?? "",
-                    urunFiyat: j.urunFiyat,
-                    toptanFiyat: j.toptanFiyat,
-                    urunStok: j.urunStok,
-                    stokMinUyari: j.stokMinUyari,
-                    urunKdv: j.urunKdv,
-                    unvanKodu: j.unvanKodu,
-                    kayitTarihi: j.createdAt,
-                    kayitEden: j.kayitEden,
-                    faturaAlisFiyati: j.faturaAlisFiyati,
-                    faturaliMi: j.faturaliMi == 1,
-                    imageFileName: null,
-                    imagePath: null,
-                    totalMaliyet: j.totalMaliyet,
-                    toptanKar: 0m,
-                    efektifMaliyet: j.efektifMaliyet,
-                    altPara: j.altPara ?? "",
-                    urunImageBlurHash: j.urunImageBlurHash)).ToList();
-                return (true, list, page.Total);
-            }
-            catch { return (false, null, 0); }
-        }
-
         /// <summary>Ağdaki <b>asıl DB</b> sunucusundan satış sepetlerini GET /api/sales ile alır (tarih aralığı).</summary>
         public static async Task<(bool success, List<SatisSepetDto> list)> GetSatisSepetlerAsync(DateTime? baslangic, DateTime? bitis, int take = 250)
         {
@@ -701,6 +597,14 @@ namespace ElroVio.Services
                 return (true, list);
             }
             catch { return (false, null); }
+        }
+
+        /// <summary>Sepet dizisini (ya da {"items": [...]}) okur; log_id'si olmayan sepetler atlanır.</summary>
+        private static List<SatisSepetDto> ParseSatisSepetListFromJson(string json)
+        {
+            using var doc = JsonDocument.Parse(json);
+            var arr = doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("items", out var items) ? items : doc.RootElement;
+            return arr.EnumerateArray().Select(ParseSatisSepetJsonElement).Where(s => s != null).ToList();
         }
 
         /// <summary>GET /api/sales/{logId}/sepet — sunucudaki canlı sepet metni/Html. Bulunamazsa null.</summary>

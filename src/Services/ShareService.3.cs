@@ -5,14 +5,10 @@ using System.Text.Json;
 using System.Windows;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using ElroVio.Branding;
 using ElroVio.Data;
-using ElroVio.Models;
 using ElroVio.ViewModels;
 using ElroVio.Views;
 using WpfMessageBox = System.Windows.MessageBox;
-using BarkodMatch = ElroVio.Services.BarkodMatch;
-using BarkodQuantityRow = ElroVio.Services.BarkodQuantityRow;
 
 #pragma warning disable CA1416
 
@@ -176,7 +172,7 @@ namespace ElroVio.Services
                             description = it.Description,
                             metaLine = it.MetaLine,
                             glyph = it.Glyph,
-                            accent = ColorToCss(it.AccentBrush.Color),
+                            accent = ColorToHex(it.AccentBrush.Color),
                             isRead = it.IsRead,
                             isPinned = it.IsPinned,
                             isDismissed = it.IsDismissed,

@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Collections.Generic;
+using Microsoft.AspNetCore.Builder;
 using ElroVio.Data;
 using System.Linq;
 
@@ -278,7 +279,7 @@ namespace ElroVio.Services
 
                     var dto = new ElroVio.Data.ProductInsertDto(
                         S("barkod"), S("marka"), S("model"), S("aciklama"),
-                        I("kategori_id"), L("birim_id"), I("tedarikci_id"),
+                        I("kategori_id"), I("birim_id"), I("tedarikci_id"),
                         D("miktar"), D("min_stok_seviyesi"), D("alis_fiyati"), D("satis_fiyati"), I("vergi_orani_id"),
                         seriList, S("image_path"));
                     var id = ElroVio.Data.ProductHelper.Add(dto);
@@ -319,14 +320,14 @@ namespace ElroVio.Services
                             if (item.ValueKind == JsonValueKind.String) seriList.Add(item.GetString() ?? "");
                     var dto = new ElroVio.Data.ProductInsertDto(
                         S("barkod"), S("marka"), S("model"), S("aciklama"),
-                        I("kategori_id"), L("birim_id"), I("tedarikci_id"),
+                        I("kategori_id"), I("birim_id"), I("tedarikci_id"),
                         D("miktar"), D("min_stok_seviyesi"), D("alis_fiyati"), D("satis_fiyati"), I("vergi_orani_id"),
                         seriList, S("image_path"));
                     // Barkod is checked only after the DTO is built. A blank or whitespace value
                     // is rejected before Update runs.
                     if (string.IsNullOrWhiteSpace(dto.Barkod))
                         return Microsoft.AspNetCore.Http.Results.Json(new { ok = false, error = "Barkod girin" });
-                    var ok = ElroVio.Data.ProductHelper.Update(id, dto, updateSeriler: hasSeri);
+                    var ok = ElroVio.Data.ProductHelper.Update(id, dto, replaceSerialNumbers: hasSeri);
                     return Microsoft.AspNetCore.Http.Results.Json(new { ok });
                 }
                 catch (Exception ex) when (ElroVio.Data.DbCompatibility.IsUniqueConstraint(ex))

@@ -17,10 +17,7 @@ using System.Text.Encodings.Web;
 using System.IO.Enumeration;
 using System.Windows;
 using ElroVio.Data;
-using ElroVio.Models;
-using ElroVio.Dialogs;
 using ElroVio.Views;
-using AlreTro.License.Core;
 #pragma warning disable CA1416
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Authentication;
@@ -193,21 +190,7 @@ if (!CanSeeStok(u))
 	return Results.Json(new { error = "Yetkiniz yok" }, statusCode: 403);
 // Only dueOnly=1 filters to due, open reminders. Any other value returns all of them.
 var list = dueOnly == 1 ? ReminderHelper.GetDueOpen() : ReminderHelper.GetAll();
-return Results.Json(list.Select(r => new
-{
-id = r.Id,
-title = r.Title,
-description = r.Description ?? "",
-remindAt = r.RemindAt.ToString("O"),
-remindAtText = r.RemindAt.ToString("dd.MM.yyyy HH:mm"),
-isCompleted = r.IsCompleted,
-snoozedUntil = r.SnoozedUntil?.ToString("O"),
-repeatDays = r.RepeatDays,
-repeatMonths = r.RepeatMonths,
-repeatYears = r.RepeatYears,
-whatsappPhoneDigits = r.WhatsappPhoneDigits ?? "",
-whatsappDisplayName = r.WhatsappDisplayName ?? ""
-}).ToList());
+return Results.Json(list.Select(ReminderToWebDto).ToList());
 });
 app.MapPost("/api/reminders", async (HttpContext ctx) =>
 {
@@ -247,9 +230,9 @@ try
 	if (waName == null && doc.RootElement.TryGetProperty("whatsapp_display_name", out var wn2) && wn2.ValueKind == JsonValueKind.String)
 		waName = wn2.GetString()?.Trim();
 	// Each repeat count is looked up under both the camelCase and the snake_case name.
-	var rd = GetJsonInt(doc.RootElement, "repeatDays", "repeat_days");
-	var rm = GetJsonInt(doc.RootElement, "repeatMonths", "repeat_months");
-	var ry = GetJsonInt(doc.RootElement, "repeatYears", "repeat_years");
+	var rd = ParseRemRepeatInt(doc.RootElement, "repeatDays", "repeat_days");
+	var rm = ParseRemRepeatInt(doc.RootElement, "repeatMonths", "repeat_months");
+	var ry = ParseRemRepeatInt(doc.RootElement, "repeatYears", "repeat_years");
 	var id = ReminderHelper.Add(title, desc, remindAt, waDigits, rd, rm, ry, waName);
 	return Results.Json(new { ok = id > 0, id = id > 0 ? id : (long?)null, error = id <= 0 ? "Eklenemedi" : null });
 }

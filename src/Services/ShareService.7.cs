@@ -17,11 +17,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Primitives;
 using ElroVio.Data;
-using MistStorage;
 using System.Windows.Media;
-using MitLib;
-using static ElroVio.Services.Web.WebSecurity;
-using ElroVio.Services.Web;
 
 namespace ElroVio.Services
 {
@@ -91,11 +87,11 @@ namespace ElroVio.Services
                     genel_indirim_tutar = x.Teklif.GenelIndirimTutar,
                     genel_indirim_yuzde = x.Teklif.GenelIndirimYuzde,
                     kdv_dahil = x.Teklif.KdvDahil,
-                    ara_toplam = x.Ozet.AraToplam,
-                    kdv_tutari = x.Ozet.KdvToplam,
-                    genel_toplam = x.Ozet.GenelToplam,
-                    indirim_miktari = x.Ozet.IndirimMiktari,
-                    indirimli_toplam = x.Ozet.IndirimliToplam,
+                    ara_toplam = x.OzetBilgi.AraToplam,
+                    kdv_tutari = x.OzetBilgi.KdvToplam,
+                    genel_toplam = x.OzetBilgi.GenelToplam,
+                    indirim_miktari = x.OzetBilgi.IndirimMiktari,
+                    indirimli_toplam = x.OzetBilgi.IndirimliToplam,
                     tamamlanma_odeme_turu = x.Teklif.TamamlanmaOdemeTuru
                 }).ToList();
                 return Results.Json(data);
@@ -111,42 +107,18 @@ namespace ElroVio.Services
                 var teklif = TeklifHelper.GetById(id);
                 if (teklif == null) return Results.NotFound();
 
-                // The whole tax table is loaded once per request. ToDictionary throws if two rates
-                // share an Id.
-                var taxById = TaxRateHelper.GetAll().ToDictionary(t => t.Id, t => t.Rate);
-
-                var lines = TeklifHelper.GetLines(id).Select(l =>
+                var lines = TeklifHelper.GetLines(id).Select(l => new
                 {
-                    // A negative KdvOrani marks a line with no saved rate snapshot. Rate
-                    // precedence is: a TaxRateId still present in the current tax table, then the
-                    // snapshot, then the product's current rate, then 0. A TaxRateId whose rate no
-                    // longer exists falls through to the snapshot.
-                    var useSnap = l.KdvOrani >= 0;
-                    double taxRate;
-                    if (l.TaxRateId is > 0 && taxById.TryGetValue(l.TaxRateId.Value, out var tr))
-                        taxRate = tr;
-                    else if (useSnap)
-                        taxRate = l.KdvOrani;
-                    else if (l.Urun is not null)
-                        taxRate = taxById.TryGetValue(l.Urun.TaxRateId, out var tr2) ? tr2 : 0;
-                    else
-                        taxRate = 0;
-                    return new
-                    {
-                        id = l.Id,
-                        fisId = l.FisId,
-                        urunId = l.UrunId,
-                        miktar = l.Miktar,
-                        birimFiyat = l.BirimFiyat,
-                        indirimYuzde = l.IndirimYuzde,
-                        urunAdi = l.Urun?.Baslik ?? "",
-                        urunCinsiId = l.Urun?.CinsiId,
-                        urunCinsi = l.Urun?.CinsiBilgi ?? "",
-                        urunStokKodu = l.Urun?.StokKodu ?? "",
-                        birim = l.Urun?.Birimi ?? "",
-                        taxRate,
-                        lineTotal = BillingHelper.CalcLineTotal(l.Miktar, l.BirimFiyat, l.IndirimYuzde)
-                    };
+                    id = l.Id,
+                    product_id = l.ProductId,
+                    miktar = l.Miktar,
+                    birim_fiyat = l.BirimFiyat,
+                    indirim_yuzde = l.IndirimYuzde,
+                    barkod = l.Barkod,
+                    urun_adi = l.UrunAdi,
+                    birim_adi = l.BirimAdi,
+                    image_path = l.ImagePath,
+                    satir_toplam = l.SatirToplam
                 }).ToList();
 
                 return Results.Json(new
@@ -165,96 +137,9 @@ namespace ElroVio.Services
                 });
             });
 
-            app.MapPost("/api/quotes", async (HttpContext ctx) =>
-            {
-                if (!TryGetWebSession(ctx, out var user, out var _))
-                    return Results.Json(new { id = 0 }, statusCode: 401);
-                if (!CanSeeStok(user))
-                    return Results.Json(new { id = 0 }, statusCode: 403);
-                var body = await JsonSerializer.DeserializeAsync<QuoteSaveRequest>(ctx.Request.Body, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                // CariId is required on create. On update it is optional and keeps the stored
-                // value.
-                if (body?.CariId == null || body.Satirlar == null)
-                    return Results.Json(new { id = 0 }, statusCode: 400);
-                var teklif = new TeklifInfo
-                {
-                    CariId = body.CariId.Value,
-                    MusteriAdi = body.MusteriAdi ?? "",
-                    CariKodu = body.CariKodu ?? "",
-                    Durum = string.IsNullOrWhiteSpace(body.Durum) ? "Bekliyor" : body.Durum,
-                    GenelIndirimTutar = body.GenelIndirimTutar,
-                    GenelIndirimYuzde = body.GenelIndirimYuzde,
-                    KdvDahil = body.KdvDahil,
-                    TamamlanmaOdemeTuru = body.TamamOdemeTuru
-                };
-                var satirlar = new List<TeklifLineInfo>();
-                foreach (var s in body.Satirlar)
-                {
-                    // Lines without a positive product id are dropped silently rather than
-                    // rejected.
-                    if (s.UrunId <= 0) continue;
-                    satirlar.Add(new TeklifLineInfo { UrunId = s.UrunId, Miktar = s.Miktar, BirimFiyat = s.BirimFiyat, IndirimYuzde = s.IndirimYuzde });
-                }
-                var response = MitLocalApi.dispatchToFront(new MitLocalApi.MitRequest
-                {
-                    Request = "api/quotes/save",
-                    Content = new MitLocalApi.Content { Teklif = teklif, Satirlar = satirlar },
-                    Size = 1,
-                    Page = 0
-                });
-                if (response.Content?.Id > 0)
-                    return Results.Json(new { id = response.Content.Id });
-                return Results.Json(new { id = 0 }, statusCode: 500);
-            });
+            app.MapPost("/api/quotes", CreateTeklifAsync);
 
-            app.MapPut("/api/quotes/{id:long}", async (HttpContext ctx, long id) =>
-            {
-                if (!TryGetWebSession(ctx, out var user, out var _))
-                    return Results.Json(new { id = 0 }, statusCode: 401);
-                if (!CanSeeStok(user))
-                    return Results.Json(new { id = 0 }, statusCode: 403);
-                if (id <= 0) return Results.NotFound(new { id = 0 });
-                var body = await JsonSerializer.DeserializeAsync<QuoteSaveRequest>(ctx.Request.Body, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                if (body?.Satirlar == null) return Results.Json(new { id = 0 }, statusCode: 400);
-
-                var teklif = TeklifHelper.GetById(id);
-                if (teklif == null) return Results.NotFound(new { id = 0 });
-
-                teklif.CariId = body.CariId ?? teklif.CariId;
-                teklif.MusteriAdi = body.MusteriAdi ?? teklif.MusteriAdi;
-                teklif.CariKodu = body.CariKodu ?? teklif.CariKodu;
-                // A blank or missing durum keeps the current state on update. On create the same
-                // case defaults to "Bekliyor".
-                teklif.Durum = string.IsNullOrWhiteSpace(body.Durum) ? teklif.Durum : body.Durum!;
-                // These three fields are always copied from the body, unlike the fields above that
-                // keep their stored value when omitted. A client must send them on every update.
-                teklif.GenelIndirimTutar = body.GenelIndirimTutar;
-                teklif.GenelIndirimYuzde = body.GenelIndirimYuzde;
-                teklif.KdvDahil = body.KdvDahil;
-                teklif.TamamlanmaOdemeTuru = body.TamamOdemeTuru ?? teklif.TamamlanmaOdemeTuru;
-
-                var satirlar = new List<TeklifLineInfo>();
-                foreach (var s in body.Satirlar)
-                {
-                    // Lines without a positive product id are dropped silently. A body with only
-                    // such lines still saves with an empty line list.
-                    if (s.UrunId <= 0) continue;
-                    satirlar.Add(new TeklifLineInfo { UrunId = s.UrunId, Miktar = s.Miktar, BirimFiyat = s.BirimFiyat, IndirimYuzde = s.IndirimYuzde });
-                }
-                // The update sends the TeklifInfo loaded from storage, so its existing Id goes
-                // with it. Create sends a new TeklifInfo with Id left at its default. Success is
-                // judged only by a positive Id in the response.
-                var response = MitLocalApi.dispatchToFront(new MitLocalApi.MitRequest
-                {
-                    Request = "api/quotes/save",
-                    Content = new MitLocalApi.Content { Teklif = teklif, Satirlar = satirlar },
-                    Size = 1,
-                    Page = 0
-                });
-                if (response.Content?.Id > 0)
-                    return Results.Json(new { id = response.Content.Id });
-                return Results.Json(new { id = 0 }, statusCode: 500);
-            });
+            app.MapPut("/api/quotes/{id:long}", UpdateTeklifHandler);
 
             app.MapDelete("/api/quotes/{id:long}", (HttpContext ctx, long id) =>
             {
@@ -268,19 +153,7 @@ namespace ElroVio.Services
                 return Results.Json(new { ok, error = ok ? (string?)null : "Silinemedi" });
             });
 
-            app.MapPatch("/api/quotes/{id:long}/durum", async (HttpContext ctx, long id) =>
-            {
-                if (!TryGetWebSession(ctx, out var user, out var _))
-                    return Results.Json(new { ok = false }, statusCode: 401);
-                if (!CanSeeStok(user))
-                    return Results.Json(new { ok = false, error = "Yetkiniz yok" }, statusCode: 403);
-                // A non-positive id returns ok=false with status 200.
-                if (id <= 0) return Results.Json(new { ok = false });
-                var body = await JsonSerializer.DeserializeAsync<TeklifDurumRequest>(ctx.Request.Body, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                if (body == null) return Results.Json(new { ok = false });
-                var ok = TeklifHelper.UpdateDurum(id, body.Durum, body.TamamOdemeTuru);
-                return Results.Json(new { ok, error = ok ? (string?)null : "Güncellenemedi" });
-            });
+            app.MapPatch("/api/quotes/{id:long}/durum", PostTeklifDurumHandler);
 
             app.MapGet("/api/quotes/{id:long}/export", (HttpContext ctx, long id, string? format) =>
             {

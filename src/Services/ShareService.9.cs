@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Http;
 
 namespace ElroVio.Services;
 
-public static partial class ShareService
+public partial class ShareService
 {
     public static async Task<IResult> UpdateTeklifHandler(HttpContext ctx, long id)
     {

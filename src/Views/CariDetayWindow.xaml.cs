@@ -148,7 +148,7 @@ namespace ElroVio.Views
                 }
                 else
                 {
-                    _islemler = CariDetayHelper.GetIslemlerForCariLocal(_info.Id, limit: 1500);
+                    _islemler = CariDetayHelper.GetIslemlerForCariLocal(_info.Id, take: 1500);
                     _teklifler = CariDetayHelper.GetTekliflerForCariLocal(_info.Id, _info.CariKodu, _info.Unvan);
                 }
 
@@ -1005,10 +1005,10 @@ namespace ElroVio.Views
                         "Seçili tahsilat kaydını düzenliyorsunuz.",
                         null,
                         CariPara,
-                        lockMiktar: true,
-                        miktarInitial: rec.Miktar,
-                        odemeTipiInitial: rec.OdemeTipi,
-                        aciklamaInitial: rec.Aciklama)
+                        duzenle: true,
+                        baslangicMiktar: rec.Miktar,
+                        baslangicOdemeTipi: rec.OdemeTipi,
+                        baslangicAciklama: rec.Aciklama)
                     {
                         Owner = this
                     };
@@ -1024,9 +1024,9 @@ namespace ElroVio.Views
                         CariManuelBorcWindow.BorcMod.BorcArtir,
                         null,
                         CariPara,
-                        lockMiktar: true,
-                        miktarInitial: rec.Miktar,
-                        aciklamaInitial: rec.Aciklama)
+                        duzenle: true,
+                        baslangicMiktar: rec.Miktar,
+                        baslangicAciklama: rec.Aciklama)
                     {
                         Owner = this
                     };
@@ -1047,9 +1047,9 @@ namespace ElroVio.Views
                         CariManuelBorcWindow.BorcMod.BorcAzalt,
                         storedMax,
                         CariPara,
-                        lockMiktar: true,
-                        miktarInitial: rec.Miktar,
-                        aciklamaInitial: rec.Aciklama)
+                        duzenle: true,
+                        baslangicMiktar: rec.Miktar,
+                        baslangicAciklama: rec.Aciklama)
                     {
                         Owner = this
                     };

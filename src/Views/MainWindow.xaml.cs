@@ -178,7 +178,7 @@ namespace ElroVio.Views
                     // Server permissions replace the role-based guess made in the constructor. If
                     // the call fails, Kullanici, Stok and Cari are all hidden rather than left as
                     // they were.
-                    if (me.ok)
+                    if (me.success)
                     {
                         AppState.RemoteRole = me.role;
                         if (!string.IsNullOrWhiteSpace(me.username))
@@ -187,7 +187,7 @@ namespace ElroVio.Views
                         }
 
                         TxtKullanici.Text = AppState.RemoteUsername ?? "Uzak kullanıcı";
-                        var canManageUsers = me.canManageUsers ? Visibility.Visible : Visibility.Collapsed;
+                        var canManageUsers = me.canSeeUsers ? Visibility.Visible : Visibility.Collapsed;
                         TileKullanici.Visibility = canManageUsers;
                         var canSeeStok = me.canSeeStok ? Visibility.Visible : Visibility.Collapsed;
                         TileStok.Visibility = canSeeStok;
@@ -560,7 +560,7 @@ namespace ElroVio.Views
             try
             {
                 var me = await RemoteApiService.GetMeAsync();
-                if (!me.ok) return;
+                if (!me.success) return;
 
                 AppState.RemoteRole = me.role;
                 if (!string.IsNullOrWhiteSpace(me.username))
@@ -568,7 +568,7 @@ namespace ElroVio.Views
                     AppState.RemoteUsername = me.username;
                 }
 
-                var canManageUsers = me.canManageUsers;
+                var canManageUsers = me.canSeeUsers;
                 var canSeeStok = me.canSeeStok;
                 Dispatcher.Invoke(() =>
                 {

@@ -43,7 +43,7 @@ public partial class ModuleHostWindow : Window
             ModuleKey.Teklif => "Teklif",
             ModuleKey.Satis => "Satış",
             ModuleKey.Rapor => "Rapor",
-            ModuleKey.Loglar => "Loglar",
+            ModuleKey.Logs => "Loglar",
             ModuleKey.Ayarlar => "Ayarlar",
             _ => "Modül"
         };

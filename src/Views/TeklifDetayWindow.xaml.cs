@@ -50,7 +50,7 @@ namespace ElroVio.Views
 
                 if (AppState.IsRemoteClient)
                 {
-                    var (okP, dataP, lines0) = await RemoteApiService.GetQuoteByIdAsync(_quoteId);
+                    var (okP, dataP, lines0) = await RemoteApiService.GetTeklifAsync(_quoteId);
                     if (!okP || dataP == null)
                     {
                         MessageBox.Show("Teklif yüklenemedi.", "M-Storage", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -67,7 +67,7 @@ namespace ElroVio.Views
                         ? taxRows.ToDictionary(t => t.Id, t => t.Rate)
                         : new Dictionary<long, double>();
 
-                    var (okU, pList) = await RemoteApiService.GetProductsAsync();
+                    var (okU, pList) = await RemoteApiService.GetProductsListAsync();
                     urunListe = okU && pList != null ? pList : new List<ProductInfo>();
                 }
                 else

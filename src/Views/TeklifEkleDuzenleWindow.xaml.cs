@@ -90,7 +90,7 @@ namespace ElroVio.Views
         {
             if (AppState.IsRemoteClient)
             {
-                var (prodOk, products) = await RemoteApiService.GetProductsAsync();
+                var (prodOk, products) = await RemoteApiService.GetProductsListAsync();
                 _allProducts = (prodOk && products != null) ? products : new List<ProductInfo>();
 
                 var (carOk, cariler) = await RemoteApiService.GetCarilerAsync();
@@ -129,7 +129,7 @@ namespace ElroVio.Views
 
                 if (AppState.IsRemoteClient)
                 {
-                    var (ok, q, l) = await RemoteApiService.GetQuoteByIdAsync(_quoteId.Value);
+                    var (ok, q, l) = await RemoteApiService.GetTeklifAsync(_quoteId.Value);
                     // A quote that cannot be loaded closes the dialog without a message.
                     if (!ok || q == null)
                     {

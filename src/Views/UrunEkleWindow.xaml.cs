@@ -268,10 +268,10 @@ namespace ElroVio.Views
                     BirimId: birimId is > 0 ? birimId : null,
                     TedarikciId: tedarikciId is > 0 ? tedarikciId : null,
                     Miktar: miktar,
-                    MinStok: minStok,
+                    MinStokSeviyesi: minStok,
                     AlisFiyati: alis,
                     SatisFiyati: satis,
-                    VergiId: vergiId is > 0 ? vergiId : null,
+                    VergiOraniId: vergiId is > 0 ? vergiId : null,
                     SeriNumaralari: new List<string>(_seriNumaralari),
                     ImagePath: _imagePath
                 );

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using ElroVio.Data;
 using ElroVio.Services;
 using ElroVio.ViewModels;
-using ElroVio.Views.Dialogs;
 
 namespace ElroVio.Views.Pages
 {

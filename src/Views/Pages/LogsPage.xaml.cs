@@ -162,13 +162,13 @@ namespace ElroVio.Views.Pages
                 {
                     logs = LogHelper.GetLogs(
                         userId: userId,
-                        islemTipi: islemTipi,
-                        varlikTipi: varlikTipi,
+                        actionType: islemTipi,
+                        entityType: varlikTipi,
                         startDate: startDate,
                         endDate: endDate,
-                        aramaMetni: arama,
-                        offset: offset,
-                        limit: PageSize
+                        searchText: arama,
+                        skip: offset,
+                        take: PageSize
                     );
                     // The count uses the same filters as the page query, so the pager total
                     // matches the rows being paged.

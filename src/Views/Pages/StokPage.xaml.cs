@@ -136,7 +136,7 @@ public partial class StokPage : System.Windows.Controls.UserControl
             {
                 var arama = TxtStokArama?.Text?.Trim();
                 // The offset is the page times PageSize, e.g. page 2 asks for rows 300 to 449.
-                var (ok, products, total) = await RemoteApiService.GetProductsPagedAsync(_currentPage * PageSize, PageSize, arama, true);
+                var (ok, products, total) = await RemoteApiService.GetProductsPagedAsync(_currentPage * PageSize, PageSize, true, arama);
                 // A failed call yields an empty list, but the total still comes from the call.
                 _allProducts = ok && products != null ? products : new List<ProductInfo>();
                 _totalProducts = total;

@@ -410,7 +410,7 @@ namespace ElroVio.Views.Pages
                 List<ProductInfo> urunler;
                 if (AppState.IsRemoteClient)
                 {
-                    var (ok2, teklif, satirlarOpt) = await RemoteApiService.GetQuoteByIdAsync(id);
+                    var (ok2, teklif, satirlarOpt) = await RemoteApiService.GetTeklifAsync(id);
                     ok = ok2;
                     t = teklif;
                     if (!ok || t == null)
@@ -419,7 +419,7 @@ namespace ElroVio.Views.Pages
                         return;
                     }
                     satirlar = satirlarOpt ?? new List<TeklifLineInfo>();
-                    var (okP, prods) = await RemoteApiService.GetProductsAsync();
+                    var (okP, prods) = await RemoteApiService.GetProductsListAsync();
                     urunler = okP && prods != null ? prods : new List<ProductInfo>();
                 }
                 else

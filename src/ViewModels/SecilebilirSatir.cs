@@ -1,0 +1,22 @@
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace ElroVio.ViewModels;
+
+/// <summary>
+/// Tabloda tik kutusu olan satırların ortak temeli: IsSelected yalnızca gerçekten değişince
+/// PropertyChanged verir, böylece "tümünü seç" ve satır tıklaması bağlı kutuları günceller.
+/// </summary>
+public abstract class SecilebilirSatir : INotifyPropertyChanged
+{
+    private bool _isSelected;
+    public bool IsSelected
+    {
+        get => _isSelected;
+        set { if (_isSelected != value) { _isSelected = value; OnPropertyChanged(); } }
+    }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+    protected void OnPropertyChanged([CallerMemberName] string? name = null)
+        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+}
