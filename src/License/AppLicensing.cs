@@ -295,6 +295,9 @@ public static class LicenseValidator
             var licenseText = File.ReadAllText(filePath).Trim();
             if (TryValidateV3(licenseText, out license, out errorMessage))
                 return true;
+            // A v3 file that was recognised but refused keeps its own reason.
+            if (!string.IsNullOrEmpty(errorMessage))
+                return false;
 
             license = LicenseCrypto.Decrypt(licenseText);
             if (license == null || string.IsNullOrWhiteSpace(license.DeviceId))
