@@ -45,6 +45,13 @@ namespace ElroVio.Services
                 return Results.Redirect("/app");
             });
 
+            app.MapGet("/api/me", (HttpContext ctx) =>
+            {
+                if (!TryGetWebSession(ctx, out var role, out var username))
+                    return Results.Json(new { }, statusCode: 401);
+                return Results.Json(new { username, role, canSeeUsers = CanSeeUsers(role), canSeeStok = CanSeeStok(role) });
+            });
+
             app.MapGet("/app", ServeWebSpaOrRedirect);
             app.MapGet("/logout", DoLogout);
             app.MapPost("/logout", DoLogout);
@@ -60,8 +67,8 @@ namespace ElroVio.Services
         }
 
         /// <summary>
-        /// Giriş yapmış tarayıcının sayfası: özet (/api/dashboard), döviz kurları ve bildirimler,
-        /// oturum çerezi ile aynı sunucudan okunur.
+        /// Giriş yapmış tarayıcının sayfası: özet, hava durumu, döviz kurları, haberler ve bildirimler
+        /// (/api/dashboard/*), oturum çerezi ile aynı sunucudan okunur.
         /// </summary>
         private static string GetAppHtml()
         {
@@ -79,14 +86,18 @@ namespace ElroVio.Services
                 + "</style></head>\n"
                 + "<body><header><strong>" + AppBranding.DisplayName + "</strong><a href=\"/logout\">Çıkış</a></header>\n"
                 + "<main><section><h2>Özet</h2><table id=\"ozet\"></table></section>\n"
+                + "<section><h2>Hava durumu</h2><table id=\"hava\"></table></section>\n"
                 + "<section><h2>Döviz kurları</h2><table id=\"kur\"></table></section>\n"
-                + "<section><h2>Bildirimler</h2><table id=\"bildirim\"></table></section></main>\n"
+                + "<section><h2>Bildirimler</h2><table id=\"bildirim\"></table></section>\n"
+                + "<section><h2>Haberler</h2><table id=\"haber\"></table></section></main>\n"
                 + "<script>\n"
                 + "function esc(s){return String(s==null?'':s).replace(/[&<>\"]/g,c=>({'&':'&amp;','<':'&lt;','>':'&gt;','\"':'&quot;'}[c]));}\n"
                 + "function rows(id,list){document.getElementById(id).innerHTML=list.map(r=>'<tr><td>'+esc(r[0])+'</td><td>'+esc(r[1])+'</td></tr>').join('')||'<tr><td>—</td></tr>';}\n"
                 + "async function get(u){const r=await fetch(u,{credentials:'same-origin'});if(r.status==401){location.href='/';throw 0;}return r.json();}\n"
                 + "get('/api/dashboard').then(d=>rows('ozet',Object.keys(d).map(k=>[k,d[k]]))).catch(()=>{});\n"
                 + "get('/api/dashboard/tcmb').then(d=>rows('kur',(d.rates||[]).map(r=>[r.code+' '+r.name,r.forexBuying+' / '+r.forexSelling]))).catch(()=>{});\n"
+                + "get('/api/dashboard/weather').then(d=>{const w=d.weather;rows('hava',w?[[d.place.label,w.temperatureC+' °C'],['Durum',w.description],['Nem','%'+w.relativeHumidity],['Rüzgâr',w.windSpeedKmh+' km/s']]:[]);}).catch(()=>{});\n"
+                + "get('/api/dashboard/news').then(d=>{document.getElementById('haber').innerHTML=(d.items||[]).map(n=>'<tr><td><a href=\"'+esc(n.link)+'\" target=\"_blank\" rel=\"noopener\">'+esc(n.title)+'</a></td><td>'+esc(n.sourceHint)+'</td></tr>').join('')||'<tr><td>—</td></tr>';}).catch(()=>{});\n"
                 + "get('/api/dashboard/notifications').then(d=>rows('bildirim',(d.items||[]).map(n=>[n.title,n.metaLine]))).catch(()=>{});\n"
                 + "</script></body></html>";
         }
@@ -114,7 +125,8 @@ namespace ElroVio.Services
             AppBranding.LocalAppFolderName, "cloudflared", OperatingSystem.IsWindows() ? "cloudflared.exe" : "cloudflared");
 
         /// <summary>
-        /// Tüneli arka planda açar: cloudflared yoksa indirir, sonra yerel sunucuya tünel başlatır.
+        /// Tüneli arka planda açar: web sunucusunu başlatır, cloudflared yoksa indirir, sonra yerel
+        /// sunucuya tünel başlatır.
         /// Adres, cloudflared çıktısında görünce TunnelUrl / ShareCode olur.
         /// </summary>
         public void BeginOpenTunnel()
@@ -125,6 +137,7 @@ namespace ElroVio.Services
             {
                 try
                 {
+                    await StartWebServerAsync().ConfigureAwait(false);
                     var exe = CloudflaredPath;
                     if (!File.Exists(exe))
                     {
