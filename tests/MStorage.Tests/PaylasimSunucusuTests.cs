@@ -108,4 +108,28 @@ public class PaylasimSunucusuTests
         Assert.Null(share.TunnelUrl);
         Assert.Null(share.ShareCode);
     }
+
+    [Fact]
+    public async Task Istegin_kullanicisi_yalnizca_o_istegin_logunda_gorunur()
+    {
+        var adres = await TestSunucusu.AdresAsync();
+        AppState.CurrentUserId = -1;
+        AppState.CurrentUsername = "masaustu";
+        try
+        {
+            using var http = TestSunucusu.Istemci();
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await TestSunucusu.TokenAsync("uzakdepo", "Depo"));
+            var cevap = await http.PostAsJsonAsync(adres + "/api/categories", new { name = "İstek kategorisi" });
+            Assert.True(JsonDocument.Parse(await cevap.Content.ReadAsStringAsync()).RootElement.GetProperty("ok").GetBoolean());
+
+            var log = ElroVio.Data.LogHelper.GetLogs(entityType: "CATEGORY", take: 1).Single();
+            Assert.Equal("uzakdepo", log.Username);
+            Assert.Equal(("masaustu", -1), (RequestUserContext.GetForLogging()!.Value.Username, RequestUserContext.GetForLogging()!.Value.UserId));
+        }
+        finally
+        {
+            AppState.CurrentUserId = null;
+            AppState.CurrentUsername = null;
+        }
+    }
 }
