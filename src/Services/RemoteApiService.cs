@@ -297,30 +297,30 @@ namespace ElroVio.Services
             try
             {
                 var root = doc.RootElement;
-                // Each field is overwritten only when its key is present, so a missing key keeps
-                // the current AppState value. A value of the wrong type makes GetBoolean,
-                // GetString or GetInt32 throw. That exception leaves this method, since it has
-                // only try/finally, and any fields assigned before it stay set.
-                if (TryGetJsonPropertyFlexible(root, "evolution_whatsapp_enabled", out var en)) AppState.EvolutionWhatsAppEnabled = en.GetBoolean();
-                if (TryGetJsonPropertyFlexible(root, "evolution_base_url", out var eu)) AppState.EvolutionBaseUrl = (eu.GetString() ?? "").Trim();
-                if (TryGetJsonPropertyFlexible(root, "evolution_api_key", out var ek)) AppState.EvolutionApiKey = (ek.GetString() ?? "").Trim();
-                if (TryGetJsonPropertyFlexible(root, "evolution_instance", out var inst)) AppState.EvolutionInstance = (inst.GetString() ?? "").Trim();
-                if (TryGetJsonPropertyFlexible(root, "evolution_target_phone", out var tp)) AppState.EvolutionTargetPhone = (tp.GetString() ?? "").Trim();
-                if (TryGetJsonPropertyFlexible(root, "evolution_local_enabled", out var le)) AppState.EvolutionLocalEnabled = le.GetBoolean();
-                if (TryGetJsonPropertyFlexible(root, "evolution_local_workdir", out var lw)) AppState.EvolutionLocalWorkdir = (lw.GetString() ?? "").Trim();
-                if (TryGetJsonPropertyFlexible(root, "evolution_host_api_port", out var ha))
-                {
-                    var n = ha.GetInt32();
-                    // A zero or negative port is ignored and the existing port is kept.
-                    if (n > 0) AppState.EvolutionHostApiPort = n;
-                }
-                if (TryGetJsonPropertyFlexible(root, "evolution_host_frontend_port", out var hp2))
-                {
-                    var n = hp2.GetInt32();
-                    if (n > 0) AppState.EvolutionHostFrontendPort = n;
-                }
-                if (TryGetJsonPropertyFlexible(root, "evolution_docker_frontend_enabled", out var df))
-                    AppState.EvolutionDockerFrontendEnabled = df.GetBoolean();
+                // The server sends every value as a string ("1", "8080"); numbers and booleans are
+                // read the same way. Each field is overwritten only when its key is present, so a
+                // missing key keeps the current value.
+                string S(string k) => GetJsonStrFlexible(root, k).Trim();
+                bool B(string k) => S(k) is "1" || string.Equals(S(k), "true", StringComparison.OrdinalIgnoreCase);
+                int I(string k) => int.TryParse(S(k), out var n) ? n : 0;
+                if (TryGetJsonPropertyFlexible(root, "evolution_whatsapp_enabled", out _)) AppState.EvolutionWhatsAppEnabled = B("evolution_whatsapp_enabled");
+                if (TryGetJsonPropertyFlexible(root, "evolution_base_url", out _)) AppState.EvolutionBaseUrl = S("evolution_base_url");
+                if (TryGetJsonPropertyFlexible(root, "evolution_api_key", out _)) AppState.EvolutionApiKey = S("evolution_api_key");
+                if (TryGetJsonPropertyFlexible(root, "evolution_instance", out _)) AppState.EvolutionInstance = S("evolution_instance");
+                if (TryGetJsonPropertyFlexible(root, "evolution_target_phone", out _)) AppState.EvolutionTargetPhone = S("evolution_target_phone");
+                if (TryGetJsonPropertyFlexible(root, "evolution_local_enabled", out _)) AppState.EvolutionLocalEnabled = B("evolution_local_enabled");
+                if (TryGetJsonPropertyFlexible(root, "evolution_local_workdir", out _)) AppState.EvolutionLocalWorkdir = S("evolution_local_workdir");
+                // A zero, negative or unreadable port is ignored and the existing port is kept.
+                if (I("evolution_host_api_port") > 0) AppState.EvolutionHostApiPort = I("evolution_host_api_port");
+                if (I("evolution_host_frontend_port") > 0) AppState.EvolutionHostFrontendPort = I("evolution_host_frontend_port");
+                if (TryGetJsonPropertyFlexible(root, "evolution_docker_frontend_enabled", out _)) AppState.EvolutionDockerFrontendEnabled = B("evolution_docker_frontend_enabled");
+
+                // The WhatsApp code reads the evolution_* settings, so the host's values are kept
+                // there too (as AyarlarPage's remote copy does).
+                foreach (var key in new[] { "evolution_whatsapp_enabled", "evolution_base_url", "evolution_api_key", "evolution_instance",
+                             "evolution_target_phone", "evolution_host_api_port" })
+                    if (TryGetJsonPropertyFlexible(root, key, out _))
+                        SettingsHelper.Set(key, S(key));
             }
             finally
             {

@@ -16,14 +16,15 @@ public static class RemoteClientLoginService
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     /// <summary>
-    /// "abc-def-ghi" gibi bir paylaşım kodu tünel adresine, şemasız bir adres http:// adresine çevrilir.
+    /// Paylaşım kodu (nokta, iki nokta ya da / içermeyen metin; ShareService.ExtractShareCode'un
+    /// tersi) tünel adresine çevrilir; adres olduğu gibi kullanılır, şeması yoksa http:// eklenir.
     /// </summary>
     public static string ResolveServerUrl(string addressOrCode)
     {
         var s = addressOrCode.Trim().TrimEnd('/');
         if (s.Contains("://", StringComparison.Ordinal))
             return s;
-        if (Regex.IsMatch(s, "^[A-Za-z0-9-]+$") && s.Contains('-'))
+        if (Regex.IsMatch(s, "^[^./:]+$") && !s.Equals("localhost", StringComparison.OrdinalIgnoreCase))
             return $"https://{s}.trycloudflare.com";
         return "http://" + s;
     }
@@ -61,6 +62,9 @@ public static class RemoteClientLoginService
         }
         AppState.RemoteUsername = me.username;
         AppState.RemoteRole = me.role;
+        var (okS, _, _, _, paraBirimi) = await RemoteApiService.GetSettingsAsync().ConfigureAwait(false);
+        AppState.RemoteParaBirimi = okS && !string.IsNullOrWhiteSpace(paraBirimi) ? paraBirimi : null;
+        AppState.IsTrialMode = false;
         AppState.IsRemoteClient = true;
         return (true, null);
     }
