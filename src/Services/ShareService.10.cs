@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text.Json;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -64,6 +66,74 @@ namespace ElroVio.Services
             MapApiRemindersRoutes(app);
             MapApiQuotesRoutes(app);
             MapApiLogsInfoAuthRoutes(app);
+            MapApiUsersRoutes(app);
+        }
+
+        /// <summary>Kullanıcı yönetimi (Admin ve Patron): liste, ekle, güncelle, sil; UserHelper üzerinden.</summary>
+        private static void MapApiUsersRoutes(WebApplication app)
+        {
+            app.MapGet("/api/users", (HttpContext ctx, int skip = 0, int take = 5000) =>
+            {
+                if (!TryGetWebSession(ctx, out var role, out _))
+                    return Results.Json(new List<object>(), statusCode: 401);
+                if (!CanSeeUsers(role))
+                    return Results.Json(new { error = "Yetkiniz yok" }, statusCode: 403);
+                return Results.Json(UserHelper.GetAll().Skip(Math.Max(0, skip)).Take(Math.Max(0, take)).Select(u => new
+                {
+                    id = u.Id,
+                    username = u.Username,
+                    role = u.Role,
+                    createdAtFormatted = u.CreatedAtFormatted,
+                    ad = u.Ad,
+                    soyad = u.Soyad,
+                    telefon = u.Telefon
+                }).ToList());
+            });
+
+            app.MapPost("/api/users", async (HttpContext ctx) =>
+            {
+                if (!TryGetWebSession(ctx, out var role, out _))
+                    return Results.Json(new { ok = false }, statusCode: 401);
+                if (!CanSeeUsers(role))
+                    return Results.Json(new { ok = false, error = "Kullanıcı ekleme yetkiniz yok." }, statusCode: 403);
+                try
+                {
+                    using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
+                    string Str(string k) => doc.RootElement.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()!.Trim() : "";
+                    if (Str("username").Length == 0 || Str("password").Length == 0)
+                        return Results.Json(new { ok = false, error = "Kullanıcı adı ve şifre girin" });
+                    var ok = UserHelper.Add(Str("username"), Str("password"), Str("role").Length > 0 ? Str("role") : "Kullanıcı", Str("ad"), Str("soyad"), Str("telefon"));
+                    return Results.Json(new { ok, error = ok ? null : "Bu kullanıcı adı zaten var" });
+                }
+                catch { return Results.Json(new { ok = false, error = "Hata" }); }
+            });
+
+            app.MapPut("/api/users/{id:long}", async (HttpContext ctx, long id) =>
+            {
+                if (!TryGetWebSession(ctx, out var role, out _))
+                    return Results.Json(new { ok = false }, statusCode: 401);
+                if (!CanSeeUsers(role))
+                    return Results.Json(new { ok = false, error = "Yetkiniz yok" }, statusCode: 403);
+                try
+                {
+                    using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
+                    string Str(string k) => doc.RootElement.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()!.Trim() : "";
+                    return Results.Json(new { ok = UserHelper.Update(id, Str("password"), Str("role"), Str("ad"), Str("soyad"), Str("telefon")) });
+                }
+                catch { return Results.Json(new { ok = false }); }
+            });
+
+            // The signed-in account cannot delete itself.
+            app.MapDelete("/api/users/{id:long}", (HttpContext ctx, long id) =>
+            {
+                if (!TryGetWebSession(ctx, out var role, out var username))
+                    return Results.Json(new { ok = false }, statusCode: 401);
+                if (!CanSeeUsers(role))
+                    return Results.Json(new { ok = false, error = "Yetkiniz yok" }, statusCode: 403);
+                if (UserHelper.GetByUsername(username ?? "")?.Id == id)
+                    return Results.Json(new { ok = false, error = "Kendi hesabınızı silemezsiniz" });
+                return Results.Json(new { ok = UserHelper.Delete(id) });
+            });
         }
 
         /// <summary>
