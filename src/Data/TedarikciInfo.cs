@@ -15,6 +15,8 @@ public record TedarikciInfo(
     string? CreatedAtFormatted = null,
     string? ParaBirimi = null)
 {
+    /// <summary>Notlar; liste sorgusu doldurmaz, uzak cari listesi doldurur.</summary>
+    public string? Notlar { get; init; }
     public string DisplayText => string.IsNullOrWhiteSpace(KisaAd) ? Unvan : KisaAd!;
     public string TedarikciDropdownDisplay =>
         string.Join(" | ", new[] { CariKodu, DisplayText, Telefon }.Where(x => !string.IsNullOrWhiteSpace(x)));

@@ -220,7 +220,9 @@ namespace ElroVio.Services
                     string? kisaAd = el.TryGetProperty("kisaAd", out var kaEl) ? kaEl.GetString() : null;
                     string? email = el.TryGetProperty("email", out var eEl) ? eEl.GetString() : null;
                     string? createdAtFormatted = el.TryGetProperty("createdAtFormatted", out var cfEl) ? cfEl.GetString() : null;
-                    list.Add(new TedarikciInfo(id, unvan, adres, telefon, cariKodu, cariTipi, kisaAd, email, createdAtFormatted));
+                    string? paraBirimi = el.TryGetProperty("paraBirimi", out var pbEl) ? pbEl.GetString() : null;
+                    string? notlar = el.TryGetProperty("notlar", out var nEl) ? nEl.GetString() : null;
+                    list.Add(new TedarikciInfo(id, unvan, adres, telefon, cariKodu, cariTipi, kisaAd, email, createdAtFormatted, paraBirimi) { Notlar = notlar });
                 }
                 return (true, list);
             }
@@ -274,7 +276,9 @@ namespace ElroVio.Services
                     string? kisaAd = el.TryGetProperty("kisaAd", out var kaEl) ? kaEl.GetString() : null;
                     string? email = el.TryGetProperty("email", out var eEl) ? eEl.GetString() : null;
                     string? createdAtFormatted = el.TryGetProperty("createdAtFormatted", out var cfEl) ? cfEl.GetString() : null;
-                    list.Add(new TedarikciInfo(id, unvan, adres, telefon, cariKodu, cariTipi, kisaAd, email, createdAtFormatted));
+                    string? paraBirimi = el.TryGetProperty("paraBirimi", out var pbEl) ? pbEl.GetString() : null;
+                    string? notlar = el.TryGetProperty("notlar", out var nEl) ? nEl.GetString() : null;
+                    list.Add(new TedarikciInfo(id, unvan, adres, telefon, cariKodu, cariTipi, kisaAd, email, createdAtFormatted, paraBirimi) { Notlar = notlar });
                 }
                 return (true, list, total);
             }
@@ -311,7 +315,7 @@ namespace ElroVio.Services
         }
 
         /// <summary>Yeni cari ekler.</summary>
-        public static async Task<(bool Success, string? Error)> AddCariAsync(string unvan, string? adres, string? telefon, string? cariTipi = null, string? kisaAd = null, string? email = null, string? notlar = null)
+        public static async Task<(bool Success, string? Error)> AddCariAsync(string unvan, string? adres, string? telefon, string? cariTipi = null, string? kisaAd = null, string? email = null, string? notlar = null, string? paraBirimi = null)
         {
             if (string.IsNullOrEmpty(BaseUrl))
                 return (false, "Bağlantı yok");
@@ -321,7 +325,7 @@ namespace ElroVio.Services
             {
                 // Null optional fields are sent as empty strings rather than left out, so every
                 // field is always in the body.
-                var payload = new { unvan = unvan.Trim(), adres = adres?.Trim() ?? "", telefon = telefon?.Trim() ?? "", cariTipi = cariTipi?.Trim() ?? "", kisaAd = kisaAd?.Trim() ?? "", email = email?.Trim() ?? "", notlar = notlar?.Trim() ?? "" };
+                var payload = new { unvan = unvan.Trim(), adres = adres?.Trim() ?? "", telefon = telefon?.Trim() ?? "", cariTipi = cariTipi?.Trim() ?? "", kisaAd = kisaAd?.Trim() ?? "", email = email?.Trim() ?? "", notlar = notlar?.Trim() ?? "", paraBirimi = paraBirimi?.Trim() ?? "" };
                 var json = JsonSerializer.Serialize(payload);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 var response = await PostWithRetryAsync(BaseUrl + "/api/cariler", content, 2);
@@ -344,7 +348,7 @@ namespace ElroVio.Services
             }
         }
 
-        public static async Task<bool> UpdateCariAsync(long id, string unvan, string? adres, string? telefon, string? cariTipi = null, string? kisaAd = null, string? email = null, string? notlar = null)
+        public static async Task<bool> UpdateCariAsync(long id, string unvan, string? adres, string? telefon, string? cariTipi = null, string? kisaAd = null, string? email = null, string? notlar = null, string? paraBirimi = null)
         {
             // Validation failures return false without a request, so the caller cannot tell them
             // apart from a server refusal.
@@ -354,7 +358,7 @@ namespace ElroVio.Services
             {
                 // This body has the same shape as the add payload. Null arguments are sent as
                 // empty strings, not left out.
-                var payload = new { unvan = unvan.Trim(), adres = adres?.Trim() ?? "", telefon = telefon?.Trim() ?? "", cariTipi = cariTipi?.Trim() ?? "", kisaAd = kisaAd?.Trim() ?? "", email = email?.Trim() ?? "", notlar = notlar?.Trim() ?? "" };
+                var payload = new { unvan = unvan.Trim(), adres = adres?.Trim() ?? "", telefon = telefon?.Trim() ?? "", cariTipi = cariTipi?.Trim() ?? "", kisaAd = kisaAd?.Trim() ?? "", email = email?.Trim() ?? "", notlar = notlar?.Trim() ?? "", paraBirimi = paraBirimi?.Trim() ?? "" };
                 var json = JsonSerializer.Serialize(payload);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 var response = await PutWithRetryAsync(BaseUrl + "/api/cariler/" + id, content, 2);

@@ -60,6 +60,7 @@ var data = list.Select((c, i) => new
 	kisaAd = c.KisaAd ?? "",
 	email = c.Email ?? "",
 	notlar = c.Notlar ?? "",
+	paraBirimi = c.ParaBirimi ?? "",
 	createdAtFormatted = c.CreatedAtFormatted,
 	siraNo = i + 1
 }).ToList();
@@ -91,6 +92,7 @@ app.MapGet("/api/cariler/paged", (HttpContext ctx, int skip = 0, int take = 200,
 		kisaAd = c.KisaAd ?? "",
 		email = c.Email ?? "",
 		notlar = c.Notlar ?? "",
+		paraBirimi = c.ParaBirimi ?? "",
 		createdAtFormatted = c.CreatedAtFormatted,
 		siraNo = skip + i + 1
 	}).ToList();
@@ -130,8 +132,9 @@ app.MapPost("/api/cariler", async (HttpContext ctx) =>
 		var kisaAd = doc.RootElement.TryGetProperty("kisaAd", out var ka) ? ka.GetString()?.Trim() : null;
 		var email = doc.RootElement.TryGetProperty("email", out var em) ? em.GetString()?.Trim() : null;
 		var notlar = doc.RootElement.TryGetProperty("notlar", out var n) ? n.GetString()?.Trim() : null;
+		var paraBirimi = doc.RootElement.TryGetProperty("paraBirimi", out var pb) ? pb.GetString()?.Trim() : null;
 		if (string.IsNullOrWhiteSpace(unvan)) return Results.Json(new { ok = false, error = "Ünvan girin" });
-		var id = TedarikciHelper.Add(unvan, adres, telefon, cariTipi, kisaAd, email, notlar, null);
+		var id = TedarikciHelper.Add(unvan, adres, telefon, cariTipi, kisaAd, email, notlar, paraBirimi);
 		// The helper signals failure with an id of 0 or less. In that case the id is sent back as
 		// null together with an error.
 		return Results.Json(new { ok = id > 0, id = id > 0 ? id : (long?)null, error = id <= 0 ? "Eklenemedi" : null });
@@ -160,8 +163,9 @@ app.MapPut("/api/cariler/{id:long}", async (HttpContext ctx, long id) =>
 		var kisaAd = doc.RootElement.TryGetProperty("kisaAd", out var ka) ? ka.GetString()?.Trim() : null;
 		var email = doc.RootElement.TryGetProperty("email", out var em) ? em.GetString()?.Trim() : null;
 		var notlar = doc.RootElement.TryGetProperty("notlar", out var n) ? n.GetString()?.Trim() : null;
+		var paraBirimi = doc.RootElement.TryGetProperty("paraBirimi", out var pb) ? pb.GetString()?.Trim() : null;
 		if (string.IsNullOrWhiteSpace(unvan)) return Results.Json(new { ok = false, error = "Ünvan girin" });
-		var ok = TedarikciHelper.Update(id, unvan, adres, telefon, cariTipi, kisaAd, email, notlar, null);
+		var ok = TedarikciHelper.Update(id, unvan, adres, telefon, cariTipi, kisaAd, email, notlar, paraBirimi);
 		return Results.Json(new { ok });
 	}
 	catch { return Results.Json(new { ok = false }); }

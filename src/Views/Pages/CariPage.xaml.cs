@@ -134,7 +134,7 @@ public partial class CariPage : UserControl
                 // A missing creation date becomes "—", which does not parse as a date and sorts as
                 // the oldest.
                 _allCariler = success && list != null
-                    ? list.Select(c => new CariDisplayInfo(c.Id, c.Unvan ?? "", c.Adres, c.Telefon, c.CreatedAtFormatted ?? "—", c.CariKodu, c.CariTipi, c.KisaAd, c.Email)).ToList()
+                    ? list.Select(c => new CariDisplayInfo(c.Id, c.Unvan ?? "", c.Adres, c.Telefon, c.CreatedAtFormatted ?? "—", c.CariKodu, c.CariTipi, c.KisaAd, c.Email, c.Notlar, c.ParaBirimi)).ToList()
                     : new List<CariDisplayInfo>();
             }
             else
@@ -258,7 +258,7 @@ public partial class CariPage : UserControl
         {
             if (AppState.IsRemoteClient)
             {
-                var (ok, err) = await RemoteApiService.AddCariAsync(dlg.Unvan, dlg.Adres, dlg.Telefon, dlg.CariTipi, dlg.KisaAd, dlg.Email, dlg.Notlar);
+                var (ok, err) = await RemoteApiService.AddCariAsync(dlg.Unvan, dlg.Adres, dlg.Telefon, dlg.CariTipi, dlg.KisaAd, dlg.Email, dlg.Notlar, dlg.ParaBirimi);
                 if (ok) { Yenile(); MessageBox.Show("Cari eklendi.", "M-Storage", MessageBoxButton.OK, MessageBoxImage.Information); }
                 else MessageBox.Show(err ?? "Eklenemedi.", "M-Storage", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
@@ -305,7 +305,7 @@ public partial class CariPage : UserControl
         {
             if (AppState.IsRemoteClient)
             {
-                var ok = await RemoteApiService.UpdateCariAsync(row.Id, dlg.Unvan, dlg.Adres, dlg.Telefon, dlg.CariTipi, dlg.KisaAd, dlg.Email, dlg.Notlar);
+                var ok = await RemoteApiService.UpdateCariAsync(row.Id, dlg.Unvan, dlg.Adres, dlg.Telefon, dlg.CariTipi, dlg.KisaAd, dlg.Email, dlg.Notlar, dlg.ParaBirimi);
                 if (ok) { Yenile(); MessageBox.Show("Cari güncellendi.", "M-Storage", MessageBoxButton.OK, MessageBoxImage.Information); }
                 else MessageBox.Show("Güncelleme başarısız.", "M-Storage", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
