@@ -105,6 +105,17 @@ public static partial class RemoteApiService
         catch { return (false, null); }
     }
 
+    /* ====================================== SATIŞ KAYDI ====================================== */
+
+    /// <summary>POST /api/log-satis: satış (ya da iade) sepetini ana sunucunun kaydına yazar.</summary>
+    public static async Task<bool> LogSatisAsync(object sepet, bool iade)
+    {
+        var body = JsonSerializer.SerializeToNode(sepet)!.AsObject();
+        body["is_iade"] = iade;
+        return (await ReadOkAsync(PostWithRetryAsync(BaseUrl + "/api/log-satis",
+            new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")))).ok;
+    }
+
     /* ====================================== KATEGORİ / BİRİM / VERGİ ====================================== */
 
     public static Task<(bool ok, long? id, string? error)> AddCategoryAsync(string name)

@@ -575,36 +575,11 @@ namespace ElroVio.Services
             catch (Exception ex) { return (false, ex.Message); }
         }
 
-        /// <summary>Ağdaki <b>asıl DB</b> sunucusundan satış sepetlerini GET /api/sales ile alır (tarih aralığı).</summary>
+        /// <summary>Ağdaki <b>asıl DB</b> sunucusundan satış sepetlerini alır (tarih aralığı); sunucu listeyi /api/reports/sales-carts ile verir.</summary>
         public static async Task<(bool success, List<SatisSepetDto> list)> GetSatisSepetlerAsync(DateTime? baslangic, DateTime? bitis, int take = 250)
         {
-            if (string.IsNullOrEmpty(BaseUrl)) return (false, null);
-            try
-            {
-                // take is clamped to 1..2000.
-                var path = $"{BaseUrl}/api/sales?take={Math.Clamp(take, 1, 2000)}";
-                if (baslangic.HasValue)
-                    path += "&baslangic=" + Uri.EscapeDataString(baslangic.Value.ToString("o"));
-                if (bitis.HasValue)
-                    path += "&bitis=" + Uri.EscapeDataString(bitis.Value.ToString("o"));
-
-                var resp = await GetWithRetryAsync(path);
-                if (resp == null) return (false, null);
-                if (resp.StatusCode == System.Net.HttpStatusCode.Forbidden) return (false, null);
-                if (!resp.IsSuccessStatusCode) return (false, null);
-                var json = await resp.Content.ReadAsStringAsync();
-                var list = ParseSatisSepetListFromJson(json);
-                return (true, list);
-            }
-            catch { return (false, null); }
-        }
-
-        /// <summary>Sepet dizisini (ya da {"items": [...]}) okur; log_id'si olmayan sepetler atlanır.</summary>
-        private static List<SatisSepetDto> ParseSatisSepetListFromJson(string json)
-        {
-            using var doc = JsonDocument.Parse(json);
-            var arr = doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("items", out var items) ? items : doc.RootElement;
-            return arr.EnumerateArray().Select(ParseSatisSepetJsonElement).Where(s => s != null).ToList();
+            var (ok, list) = await GetSalesCartsAsync(baslangic, bitis, take);
+            return (ok, list);
         }
 
         /// <summary>GET /api/sales/{logId}/sepet — sunucudaki canlı sepet metni/Html. Bulunamazsa null.</summary>

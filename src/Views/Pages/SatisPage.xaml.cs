@@ -972,7 +972,7 @@ namespace ElroVio.Views.Pages
 
             // The log is written only after every row succeeded, and before the page reset clears
             // the discounts it reads.
-            LogSatisVeyaIade(satisMi, items);
+            await LogSatisVeyaIade(satisMi, items);
 
             var msg = satisMi ? "Satış tamamlandı." : "İade tamamlandı.";
             if (stokYetersizler.Count > 0)
@@ -984,11 +984,12 @@ namespace ElroVio.Views.Pages
         }
 
         /// <summary>Log kaydı: Hangi müşteriye hangi ürünlerden satıldı / iade alındı, genel toplam.</summary>
-        private void LogSatisVeyaIade(bool satisMi, List<TeklifKalemRowItem> items)
+        private async Task LogSatisVeyaIade(bool satisMi, List<TeklifKalemRowItem> items)
         {
             var logUser = RequestUserContext.GetForLogging();
-            // Without a logging user, the operation is not logged.
-            if (logUser == null || items.Count == 0) return;
+            // Without a logging user, the operation is not logged. A remote client's record is
+            // written by the host, under the host session's user.
+            if ((logUser == null && !AppState.IsRemoteClient) || items.Count == 0) return;
             var itemAnahtarlari = items.Select((k, idx) =>
             {
                 var p = _allProducts.FirstOrDefault(x => x.Id == k.ProductId);
@@ -1044,7 +1045,10 @@ namespace ElroVio.Views.Pages
             // A logging failure is ignored, so the completed sale still returns true.
             try
             {
-                ElroVio.Data.LogHelper.LogCreate(logUser.Value.UserId, logUser.Value.Username, logType, null, title, data, message);
+                if (AppState.IsRemoteClient)
+                    await RemoteApiService.LogSatisAsync(data, iade: !satisMi);
+                else
+                    ElroVio.Data.LogHelper.LogCreate(logUser!.Value.UserId, logUser.Value.Username, logType, null, title, data, message);
             }
             catch { }
         }
