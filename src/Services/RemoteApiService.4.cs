@@ -63,7 +63,8 @@ public static partial class RemoteApiService
         {
             var body = new
             {
-                durum = durumTrim
+                durum = durumTrim,
+                tamamlanma_odeme_turu = tamamlanmaOdemeTuru
             };
             var content = new StringContent(System.Text.Json.JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json");
             var response = await PatchWithRetryAsync(BaseUrl + "/api/quotes/" + id + "/durum", content);

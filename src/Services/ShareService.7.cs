@@ -137,7 +137,7 @@ namespace ElroVio.Services
                 });
             });
 
-            app.MapPost("/api/quotes", CreateTeklifAsync);
+            app.MapPost("/api/quotes", (Func<HttpContext, Task<IResult>>)CreateTeklifAsync);
 
             app.MapPut("/api/quotes/{id:long}", UpdateTeklifHandler);
 
