@@ -24,8 +24,9 @@ public static class ReminderScheduledWhatsAppService
             {
                 var to = EvolutionWhatsAppService.NormalizeRecipient(r.WhatsappPhoneDigits);
                 var body = (r.Description ?? "").Trim();
-                // Reminders lacking a usable number or text are not queued.
-                if (string.IsNullOrEmpty(to) || string.IsNullOrEmpty(body)) continue;
+                // Reminders lacking a usable number or text are not queued, and one already waiting
+                // in the outbox is not queued again.
+                if (string.IsNullOrEmpty(to) || string.IsNullOrEmpty(body) || ReminderWhatsAppOutboxHelper.HasPendingForReminder(r.Id)) continue;
                 ReminderWhatsAppOutboxHelper.Enqueue(r.Id, to, body);
             }
 

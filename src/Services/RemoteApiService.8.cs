@@ -46,22 +46,8 @@ public static partial class RemoteApiService
             var list = new List<ReminderInfo>();
             foreach (var el in doc.RootElement.EnumerateArray())
             {
-                DateTime? Tarih(string k) => el.TryGetProperty(k, out var e) && e.ValueKind == JsonValueKind.String && e.TryGetDateTime(out var t) ? t : null;
-                string? Str(string k) => el.TryGetProperty(k, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
-                int Int(string k) => el.TryGetProperty(k, out var e) && e.ValueKind == JsonValueKind.Number ? e.GetInt32() : 0;
-                var r = new ReminderInfo(
-                    el.GetProperty("id").GetInt64(),
-                    Str("title") ?? "",
-                    Str("description") ?? "",
-                    Tarih("remindAt") ?? DateTime.MinValue,
-                    Tarih("createdAt") ?? DateTime.MinValue,
-                    Tarih("completedAt"),
-                    Str("whatsappPhoneDigits"),
-                    Tarih("whatsappNotifiedAt"),
-                    el.TryGetProperty("whatsappPermanentFail", out var pf) && pf.ValueKind == JsonValueKind.True,
-                    Int("repeatDays"), Int("repeatMonths"), Int("repeatYears"),
-                    Str("whatsappDisplayName"));
-                if (includeCompleted || !r.IsCompleted)
+                var r = ParseReminder(el);
+                if (r != null && (includeCompleted || !r.IsCompleted))
                     list.Add(r);
             }
             return (true, list);
