@@ -89,7 +89,7 @@ public class SatisTests
         var cari = TedarikciHelper.Add("Sık Müşteri", null, null);
         var p = ProductHelper.GetById(ProductHelper.Add(StokTests.Urun("SIK-1", 100000)))!;
         for (var i = 0; i < 20; i++)
-            Sat(cari, "Sık Müşteri", 0, (p, 5000, 1, Array.Empty<string>()));
+            Sat(cari, "Sık Müşteri", 0, (p, 1_000_000, 1, Array.Empty<string>()));
         var (cariler, urunler) = SatisHizliSecimHelper.EnCokKullanilan(3);
         Assert.Equal(cari, cariler[0]);
         Assert.Equal(p.Id, urunler[0]);
