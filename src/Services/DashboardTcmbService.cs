@@ -1,3 +1,4 @@
+using ElroVio.Data;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,6 +17,8 @@ public static class DashboardTcmbService
     /// </summary>
     private static readonly HttpClient Http = CreateClient();
 
+    public const string TcmbUrlSettingKey = "dashboard_tcmb_url";
+
     private static HttpClient CreateClient()
     {
         var c = new HttpClient();
@@ -27,7 +30,9 @@ public static class DashboardTcmbService
     public static async Task<IReadOnlyList<TcmbRateLine>> GetRatesAsync(CancellationToken ct = default)
     {
         // Network and XML errors are not caught here and reach the caller.
-        await using var stream = await Http.GetStreamAsync("https://www.tcmb.gov.tr/kurlar/today.xml", ct).ConfigureAwait(false);
+        // The address is a setting (dashboard_tcmb_url); TCMB's own when unset.
+        var adres = SettingsHelper.Get(TcmbUrlSettingKey)?.Trim();
+        await using var stream = await Http.GetStreamAsync(string.IsNullOrEmpty(adres) ? "https://www.tcmb.gov.tr/kurlar/today.xml" : adres, ct).ConfigureAwait(false);
         var doc = XDocument.Load(stream);
         var root = doc.Root;
         if (root == null) return Array.Empty<TcmbRateLine>();

@@ -1,3 +1,4 @@
+using ElroVio.Data;
 using System;
 using System.Net.Http;
 using System.Text.Json;
@@ -17,6 +18,8 @@ namespace ElroVio.Services
         /// One client is shared by every call, with a 20 s timeout and a fixed User-Agent header.
         /// </summary>
         private static readonly HttpClient Http = CreateClient();
+
+        public const string WeatherUrlSettingKey = "dashboard_weather_url";
 
         private static HttpClient CreateClient()
         {
@@ -46,8 +49,10 @@ namespace ElroVio.Services
             // Invariant culture keeps a dot as the decimal separator. Under a comma culture
             // 41.0082 would be written as "41,0082" and break the query.
             var inv = System.Globalization.CultureInfo.InvariantCulture;
+            // The forecast address is a setting (dashboard_weather_url); Open-Meteo when unset.
+            var adres = SettingsHelper.Get(WeatherUrlSettingKey)?.Trim();
             var url =
-                "https://api.open-meteo.com/v1/forecast" +
+                (string.IsNullOrEmpty(adres) ? "https://api.open-meteo.com/v1/forecast" : adres) +
                 "?latitude=" + lat.ToString(inv) + "&longitude=" + lon.ToString(inv) +
                 "&current=temperature_2m,relative_humidity_2m,apparent_temperature,weather_code,wind_speed_10m,wind_direction_10m,wind_gusts_10m,pressure_msl,precipitation,cloud_cover,is_day" +
                 "&timezone=" + zone +
