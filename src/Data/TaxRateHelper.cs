@@ -101,7 +101,7 @@ public static class TaxRateHelper
                             try
                             {
                                 LogHelper.LogUpdate(userCtx.Value.UserId, userCtx.Value.Username, "TAX_RATE", (int)id, eski.Name,
-                                    new { Name = eski.Name, Rate = eski.Rate }, new { name, rate }, $"Vergi oranı güncellendi: {eski.Name}");
+                                    new { name = eski.Name, rate = eski.Rate }, new { name, rate }, $"Vergi oranı güncellendi: {eski.Name}");
                             }
                             catch { }
                         }

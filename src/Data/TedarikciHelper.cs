@@ -247,7 +247,7 @@ namespace ElroVio.Data
                             {
                                 try
                                 {
-                                    var oldValues = new { oldKayit.Unvan, oldKayit.Adres, oldKayit.Telefon, oldKayit.ParaBirimi };
+                                    var oldValues = new { unvan = oldKayit.Unvan, adres = oldKayit.Adres, telefon = oldKayit.Telefon, cari_tipi = oldKayit.CariTipi, kisa_ad = oldKayit.KisaAd, email = oldKayit.Email, para_birimi = oldKayit.ParaBirimi };
                                     var newValues = new { unvan = unvan.Trim(), adres = adres?.Trim(), telefon = telefon?.Trim(), cari_tipi = tip, kisa_ad = kisaAd?.Trim(), email = email?.Trim(), para_birimi = pb };
                                     LogHelper.LogUpdate(logUser.Value.UserId, logUser.Value.Username, "CARI", (int)id, oldKayit.Unvan, oldValues, newValues, $"Cari güncellendi: {oldKayit.Unvan}");
                                 }

@@ -96,7 +96,7 @@ public static class UnitHelper
                             "UNIT",
                             id,
                             old.Name,
-                            new { old.Name, old.Symbol },
+                            new { name = old.Name, symbol = old.Symbol },
                             new { name, symbol },
                             "Birim güncellendi: " + old.Name);
                     }
@@ -148,7 +148,7 @@ public static class UnitHelper
                             "UNIT",
                             id,
                             old.Name,
-                            new { old.Name, old.Symbol },
+                            new { name = old.Name, symbol = old.Symbol },
                             "Birim silindi: " + old.Name);
                     }
                     catch { }
