@@ -156,56 +156,48 @@ namespace ElroVio.Services
 
                     string GetString(string key) =>
                         root.TryGetProperty(key, out var el) ? (el.GetString() ?? "") : "";
+                    // Only the keys the client sent are written; the others keep their value.
+                    void SetIfSent(string key)
+                    {
+                        if (root.TryGetProperty(key, out _)) SettingsHelper.Set(key, GetString(key));
+                    }
 
-                    SettingsHelper.Set("firma_adi", GetString("firma_adi"));
-                    SettingsHelper.Set("yetkili_kisi", GetString("yetkili_kisi"));
-                    SettingsHelper.Set("telefon", GetString("telefon"));
-                    SettingsHelper.Set("firma_adres", GetString("firma_adres"));
-                    SettingsHelper.Set("firma_vergi_dairesi", GetString("firma_vergi_dairesi"));
-                    SettingsHelper.Set("firma_vergi_no", GetString("firma_vergi_no"));
-                    SettingsHelper.Set("firma_eposta", GetString("firma_eposta"));
-                    SettingsHelper.Set("firma_web", GetString("firma_web"));
-                    SettingsHelper.Set("firma_fax", GetString("firma_fax"));
-                    SettingsHelper.Set("firma_il", GetString("firma_il"));
-                    SettingsHelper.Set("firma_ilce", GetString("firma_ilce"));
-                    SettingsHelper.Set("para_birimi", GetString("para_birimi"));
-                    if (root.TryGetProperty("sablon_logo_yolu", out _))
-                        SettingsHelper.Set("sablon_logo_yolu", GetString("sablon_logo_yolu"));
-                    SettingsHelper.Set("sablon_logo_genislik", GetString("sablon_logo_genislik"));
-                    SettingsHelper.Set("sablon_logo_yukseklik", GetString("sablon_logo_yukseklik"));
-                    SettingsHelper.Set("sablon_tablo_sutun_sayisi", GetString("sablon_tablo_sutun_sayisi"));
-                    if (root.TryGetProperty("sablon_sutun_ayarlari", out _))
-                        SettingsHelper.Set("sablon_sutun_ayarlari", GetString("sablon_sutun_ayarlari"));
-                    SettingsHelper.Set("sablon_satir_min_yukseklik", GetString("sablon_satir_min_yukseklik"));
-                    SettingsHelper.Set("sablon_urun_gorsel_genislik", GetString("sablon_urun_gorsel_genislik"));
-                    SettingsHelper.Set("sablon_urun_gorsel_yukseklik", GetString("sablon_urun_gorsel_yukseklik"));
+                    SetIfSent("firma_adi");
+                    SetIfSent("yetkili_kisi");
+                    SetIfSent("telefon");
+                    SetIfSent("firma_adres");
+                    SetIfSent("firma_vergi_dairesi");
+                    SetIfSent("firma_vergi_no");
+                    SetIfSent("firma_eposta");
+                    SetIfSent("firma_web");
+                    SetIfSent("firma_fax");
+                    SetIfSent("firma_il");
+                    SetIfSent("firma_ilce");
+                    SetIfSent("para_birimi");
+                    SetIfSent("sablon_logo_yolu");
+                    SetIfSent("sablon_logo_genislik");
+                    SetIfSent("sablon_logo_yukseklik");
+                    SetIfSent("sablon_tablo_sutun_sayisi");
+                    SetIfSent("sablon_sutun_ayarlari");
+                    SetIfSent("sablon_satir_min_yukseklik");
+                    SetIfSent("sablon_urun_gorsel_genislik");
+                    SetIfSent("sablon_urun_gorsel_yukseklik");
                     for (int k = 1; k <= 6; k++)
-                        SettingsHelper.Set("sablon_madde_" + k, GetString("sablon_madde_" + k));
-                    SettingsHelper.Set("sablon_firma_tablo_sutun_sayisi", GetString("sablon_firma_tablo_sutun_sayisi"));
-                    SettingsHelper.Set("sablon_firma_tablo_font_boyutu", GetString("sablon_firma_tablo_font_boyutu"));
-                    SettingsHelper.Set("sablon_firma_tablo_kalin", GetString("sablon_firma_tablo_kalin"));
-                    if (root.TryGetProperty("sablon_firma_tablo_sutun_ayarlari", out _))
-                        SettingsHelper.Set("sablon_firma_tablo_sutun_ayarlari", GetString("sablon_firma_tablo_sutun_ayarlari"));
-                    if (root.TryGetProperty("evolution_whatsapp_enabled", out _))
-                        SettingsHelper.Set("evolution_whatsapp_enabled", GetString("evolution_whatsapp_enabled"));
-                    if (root.TryGetProperty("evolution_base_url", out _))
-                        SettingsHelper.Set("evolution_base_url", GetString("evolution_base_url"));
-                    if (root.TryGetProperty("evolution_api_key", out _))
-                        SettingsHelper.Set("evolution_api_key", GetString("evolution_api_key"));
-                    if (root.TryGetProperty("evolution_instance", out _))
-                        SettingsHelper.Set("evolution_instance", GetString("evolution_instance"));
-                    if (root.TryGetProperty("evolution_target_phone", out _))
-                        SettingsHelper.Set("evolution_target_phone", GetString("evolution_target_phone"));
-                    if (root.TryGetProperty("evolution_local_enabled", out _))
-                        SettingsHelper.Set("evolution_local_enabled", GetString("evolution_local_enabled"));
-                    if (root.TryGetProperty("evolution_local_workdir", out _))
-                        SettingsHelper.Set("evolution_local_workdir", GetString("evolution_local_workdir"));
-                    if (root.TryGetProperty("evolution_host_api_port", out _))
-                        SettingsHelper.Set("evolution_host_api_port", GetString("evolution_host_api_port"));
-                    if (root.TryGetProperty("evolution_host_frontend_port", out _))
-                        SettingsHelper.Set("evolution_host_frontend_port", GetString("evolution_host_frontend_port"));
-                    if (root.TryGetProperty("evolution_docker_frontend_enabled", out _))
-                        SettingsHelper.Set("evolution_docker_frontend_enabled", GetString("evolution_docker_frontend_enabled"));
+                        SetIfSent("sablon_madde_" + k);
+                    SetIfSent("sablon_firma_tablo_sutun_sayisi");
+                    SetIfSent("sablon_firma_tablo_font_boyutu");
+                    SetIfSent("sablon_firma_tablo_kalin");
+                    SetIfSent("sablon_firma_tablo_sutun_ayarlari");
+                    SetIfSent("evolution_whatsapp_enabled");
+                    SetIfSent("evolution_base_url");
+                    SetIfSent("evolution_api_key");
+                    SetIfSent("evolution_instance");
+                    SetIfSent("evolution_target_phone");
+                    SetIfSent("evolution_local_enabled");
+                    SetIfSent("evolution_local_workdir");
+                    SetIfSent("evolution_host_api_port");
+                    SetIfSent("evolution_host_frontend_port");
+                    SetIfSent("evolution_docker_frontend_enabled");
                     return Results.Json(new { ok = true });
                 }
                 catch
@@ -241,7 +233,7 @@ namespace ElroVio.Services
 
                         var productImagesDir = Path.Combine(dataDir, "product_images");
                         var ms = new MemoryStream();
-                        using (var zip = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create))
+                        using (var zip = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, leaveOpen: true))
                         {
                             using (var src = zip.CreateEntry("M-Storage.db").Open())
                             using (var dbStream = File.OpenRead(vacuumDb))

@@ -19,7 +19,7 @@ public class LogTests
         }
     }
 
-    private static ActivityLogInfo Son(string varlik, string islem) => LogHelper.GetLogs(actionType: islem, entityType: varlik, take: 1).Single();
+    private static ActivityLogInfo Son(string varlik, string islem, string ad) => LogHelper.GetLogs(actionType: islem, entityType: varlik, searchText: ad, take: 1).Single();
 
     [Fact]
     public void Urun_birim_vergi_degisikligi_eski_ve_yeni_degeri_ozetler()
@@ -27,18 +27,18 @@ public class LogTests
         Kullaniciyla("logcu", () =>
         {
             var id = ProductHelper.Add(StokTests.Urun("LOG-URUN") with { Marka = "Eski Marka" });
-            Assert.Equal("LOG-URUN", Son("PRODUCT", "CREATE").EntityName);
+            Assert.Equal("logcu", Son("PRODUCT", "CREATE", "LOG-URUN").Username);
             ProductHelper.Update(id, StokTests.Urun("LOG-URUN") with { Marka = "Yeni Marka" });
-            var guncelle = Son("PRODUCT", "UPDATE");
+            var guncelle = Son("PRODUCT", "UPDATE", "LOG-URUN");
             Assert.Contains("Eski Marka", guncelle.ChangesSummary);
             Assert.Contains("Yeni Marka", guncelle.ChangesSummary);
             ProductHelper.Delete(id);
-            Assert.Equal("logcu", Son("PRODUCT", "DELETE").Username);
+            Assert.Equal("logcu", Son("PRODUCT", "DELETE", "LOG-URUN").Username);
 
             UnitHelper.Add("Koli", "kl");
             var birim = UnitHelper.GetAll().Single(u => u.Name == "Koli");
             UnitHelper.Update(birim.Id, "Kutu", "kl");
-            var birimOzeti = Son("UNIT", "UPDATE").ChangesSummary!;
+            var birimOzeti = Son("UNIT", "UPDATE", "Koli").ChangesSummary!;
             Assert.Contains("Koli", birimOzeti);
             Assert.Contains("Kutu", birimOzeti);
             Assert.DoesNotContain("symbol", birimOzeti);
@@ -46,7 +46,7 @@ public class LogTests
             TaxRateHelper.Add("ÖTV", 10);
             var vergi = TaxRateHelper.GetAll().Single(t => t.Name == "ÖTV");
             TaxRateHelper.Update(vergi.Id, "ÖTV", 15);
-            var vergiOzeti = Son("TAX_RATE", "UPDATE").ChangesSummary!;
+            var vergiOzeti = Son("TAX_RATE", "UPDATE", "ÖTV").ChangesSummary!;
             Assert.Contains("10", vergiOzeti);
             Assert.Contains("15", vergiOzeti);
             Assert.DoesNotContain("name", vergiOzeti);

@@ -122,7 +122,7 @@ public class PaylasimSunucusuTests
             var cevap = await http.PostAsJsonAsync(adres + "/api/categories", new { name = "İstek kategorisi" });
             Assert.True(JsonDocument.Parse(await cevap.Content.ReadAsStringAsync()).RootElement.GetProperty("ok").GetBoolean());
 
-            var log = ElroVio.Data.LogHelper.GetLogs(entityType: "CATEGORY", take: 1).Single();
+            var log = ElroVio.Data.LogHelper.GetLogs(entityType: "CATEGORY", searchText: "İstek kategorisi").Single();
             Assert.Equal("uzakdepo", log.Username);
             Assert.Equal(("masaustu", -1), (RequestUserContext.GetForLogging()!.Value.Username, RequestUserContext.GetForLogging()!.Value.UserId));
         }

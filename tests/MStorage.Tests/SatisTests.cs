@@ -44,7 +44,12 @@ public class SatisTests
         foreach (var s in satirlar)
             Assert.True(ProductHelper.StokSatis(s.p.Id, s.miktar, s.seriler.Length > 0 ? s.seriler.ToList() : null));
         LogHelper.LogCreate(-1, "kasiyer", "SALE", null, $"{musteri} ({satirlar.Length} kalem)", Sepet(cariId, musteri, genelIndirimYuzde, satirlar), "Satış tamamlandı");
-        return LogHelper.GetLogs(entityType: "SALE", take: 1).Single().Id;
+        // The newest SALE row; created_at has whole seconds, so the id orders sales made together.
+        using var conn = DatabaseContext.CreateConnection();
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT MAX(id) FROM activity_logs WHERE entity_type = 'SALE'";
+        return Convert.ToInt32(cmd.ExecuteScalar());
     }
 
     [Fact]

@@ -1888,8 +1888,6 @@ namespace ElroVio.Views.Pages
             SettingsHelper.Set("sablon_satir_min_yukseklik", (TxtSatirMinYukseklik.Text ?? "").Trim());
             SettingsHelper.Set("sablon_urun_gorsel_genislik", (TxtUrunGorselGenislik.Text ?? "").Trim());
             SettingsHelper.Set("sablon_urun_gorsel_yukseklik", (TxtUrunGorselYukseklik.Text ?? "").Trim());
-            // This key is always written empty on save.
-            SettingsHelper.Set("sablon_teklif_kok_klasor", "");
 
             int sutunSayisi = CmbTabloSutunSayisi.SelectedItem is int n ? n : 1;
             SettingsHelper.Set("sablon_tablo_sutun_sayisi", sutunSayisi.ToString());
@@ -2042,7 +2040,8 @@ namespace ElroVio.Views.Pages
                 ButtonHelper.StartProcessing(btn);
                 if (AppState.IsRemoteClient)
                 {
-                    SaveEvolutionWhatsAppSettings();
+                    // Only the company card is shown on a remote client (the template and WhatsApp
+                    // cards are hidden), so only its fields are sent: the host keeps the rest.
                     bool ok = await RemoteApiService.SaveSettingsRawAsync(new
                     {
                         firma_adi = TxtFirmaAdi.Text ?? "",
@@ -2057,34 +2056,6 @@ namespace ElroVio.Views.Pages
                         firma_fax = TxtFirmaFax.Text ?? "",
                         firma_il = TxtFirmaIl.Text ?? "",
                         firma_ilce = TxtFirmaIlce.Text ?? "",
-                        sablon_logo_yolu = TxtLogoYolu.Text ?? "",
-                        sablon_logo_genislik = (TxtLogoGenislik.Text ?? "").Trim(),
-                        sablon_logo_yukseklik = (TxtLogoYukseklik.Text ?? "").Trim(),
-                        sablon_tablo_sutun_sayisi = (CmbTabloSutunSayisi.SelectedItem as int? ?? 1).ToString(),
-                        sablon_satir_min_yukseklik = (TxtSatirMinYukseklik.Text ?? "").Trim(),
-                        sablon_urun_gorsel_genislik = (TxtUrunGorselGenislik.Text ?? "").Trim(),
-                        sablon_urun_gorsel_yukseklik = (TxtUrunGorselYukseklik.Text ?? "").Trim(),
-                        sablon_madde_1 = TxtMadde1.Text ?? "",
-                        sablon_madde_2 = TxtMadde2.Text ?? "",
-                        sablon_madde_3 = TxtMadde3.Text ?? "",
-                        sablon_madde_4 = TxtMadde4.Text ?? "",
-                        sablon_madde_5 = TxtMadde5.Text ?? "",
-                        sablon_madde_6 = TxtMadde6.Text ?? "",
-                        sablon_firma_tablo_sutun_sayisi = (CmbFirmaTabloSutunSayisi.SelectedItem as int? ?? 1).ToString(),
-                        sablon_firma_tablo_font_boyutu = (CmbFirmaTabloFontBoyutu.SelectedItem as int? ?? 9).ToString(),
-                        sablon_firma_tablo_kalin = ChkFirmaTabloKalin.IsChecked == true ? "1" : "0",
-                        sablon_firma_tablo_sutun_ayarlari = GetRemoteFirmaTabloBaglantilariJson(),
-                        sablon_sutun_ayarlari = GetRemoteSutunAyarlariJson(),
-                        evolution_whatsapp_enabled = SettingsHelper.Get("evolution_whatsapp_enabled") ?? "",
-                        evolution_base_url = SettingsHelper.Get("evolution_base_url") ?? "",
-                        evolution_api_key = SettingsHelper.Get("evolution_api_key") ?? "",
-                        evolution_instance = SettingsHelper.Get("evolution_instance") ?? "",
-                        evolution_target_phone = SettingsHelper.Get("evolution_target_phone") ?? "",
-                        evolution_local_enabled = SettingsHelper.Get("evolution_local_enabled") ?? "",
-                        evolution_local_workdir = SettingsHelper.Get("evolution_local_workdir") ?? "",
-                        evolution_host_api_port = SettingsHelper.Get("evolution_host_api_port") ?? "",
-                        evolution_host_frontend_port = SettingsHelper.Get("evolution_host_frontend_port") ?? "",
-                        evolution_docker_frontend_enabled = SettingsHelper.Get("evolution_docker_frontend_enabled") ?? ""
                     });
                     try
                     {
@@ -2112,9 +2083,9 @@ namespace ElroVio.Views.Pages
         }
 
         /// <summary>
-        /// Serialises the column cards as [{"genislikCm":"3","baslik":"…","baglantiTipi":"…"}]. The
-        /// width is sent as the trimmed raw text, not parsed or clamped as in the local save. Any
-        /// failure sends "[]".
+        /// Serialises the column cards as [{"w":3,"h":"…","b":"…"}], the form SablonTemplateHelper
+        /// stores and reads. A width that does not parse is sent as 3 cm; clamping is left to the
+        /// reader. Any failure sends "[]".
         /// </summary>
         private string GetRemoteSutunAyarlariJson()
         {
@@ -2127,10 +2098,10 @@ namespace ElroVio.Views.Pages
                         continue;
                     if (sp.Children[1] is not TextBox txtGenislik || sp.Children[4] is not TextBox txtBaslik || sp.Children[6] is not ComboBox txtBaglanti)
                         continue;
-                    var w = (txtGenislik.Text ?? "").Trim();
+                    var w = double.TryParse((txtGenislik.Text ?? "").Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var cm) ? cm : 3.0;
                     var baslik = (txtBaslik.Text ?? "").Trim();
                     var baglanti = (txtBaglanti.SelectedValue as string) ?? "";
-                    list.Add(new { genislikCm = w, baslik, baglantiTipi = baglanti });
+                    list.Add(new { w, h = baslik, b = baglanti });
                 }
                 return JsonSerializer.Serialize(list);
             }
@@ -2629,7 +2600,7 @@ namespace ElroVio.Views.Pages
                     try
                     {
                         byte[] bytes = File.ReadAllBytes(dlg.FileName);
-                        var (ok, message) = await RemoteApiService.UploadBackupAsync(bytes);
+                        var (ok, message) = await RemoteApiService.PostRestoreAsync(bytes);
                         MessageBox.Show(ok
                                 ? (message ?? "Yedek yüklendi.")
                                 : "Yedek yüklenemedi (uzak sunucu).",
