@@ -148,7 +148,7 @@ public static class UnitHelper
                             "UNIT",
                             id,
                             old.Name,
-                            new { name = old.Name, symbol = old.Symbol },
+                            new { old.Name, old.Symbol },
                             "Birim silindi: " + old.Name);
                     }
                     catch { }

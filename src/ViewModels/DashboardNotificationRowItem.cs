@@ -6,7 +6,7 @@ namespace ElroVio.ViewModels;
 /// <summary>
 /// Ana sayfa bildirim kartı. Okundu / sabitlendi / kapatıldı durumu kullanıcı işlemiyle değişir.
 /// </summary>
-public sealed class DashboardNotificationRowItem : SecilebilirSatir
+public sealed class DashboardNotificationRowItem : GozlenebilirNesne
 {
     private bool _isRead;
     private bool _isPinned;
