@@ -54,6 +54,9 @@ public class WhatsAppTests
             var (gitti, gHata) = await EvolutionWhatsAppService.SendTestMessageAsync();
             Assert.True(gitti, gHata);
             Assert.Contains(evo.Mesajlar, m => m.Contains("M-Storage test mesajı") && m.Contains("905551110000"));
+            var (okS, sohbetler, sHata) = await EvolutionWhatsAppService.ListChatsAsync();
+            Assert.True(okS, sHata);
+            Assert.Contains(sohbetler, c => c.Id.StartsWith("905551110000") && !c.IsGroup);
 
             Assert.True((await client.LogoutInstanceAsync("elrovio")).ok);
             await EvolutionWhatsAppHealthService.RefreshAsync();
