@@ -268,7 +268,6 @@ namespace ElroVio.Services
                     string S(string k) => root.TryGetProperty(k, out var v) ? (v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : v.ToString()) : "";
                     double D(string k) => root.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : 0;
                     int? I(string k) => root.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : (int?)null;
-                    long? L(string k) => root.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number ? (long)v.GetInt64() : (long?)null;
 
                     var seriList = new System.Collections.Generic.List<string>();
                     // Only string items are kept; other items are skipped. A JSON null inside the
@@ -309,7 +308,6 @@ namespace ElroVio.Services
                     string S(string k) => root.TryGetProperty(k, out var v) ? (v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : v.ToString()) : "";
                     double D(string k) => root.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : 0;
                     int? I(string k) => root.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : (int?)null;
-                    long? L(string k) => root.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number ? (long)v.GetInt64() : (long?)null;
                     var seriList = new System.Collections.Generic.List<string>();
                     // An empty array still counts as present, so Update runs with updateSeriler
                     // true. When the key is missing or is not an array, serials are passed with
