@@ -8,15 +8,16 @@ namespace ElroVio.Services;
 public static partial class RemoteApiService
 {
     /// <summary>
-    /// Fetches every product in one request of up to 20000 rows with light=1. A root that is not an
-    /// array, or any other parse error, is caught and returned as (false, null), never thrown.
+    /// Fetches every product in one request of up to 20000 rows, with light=1 (no serial numbers)
+    /// unless light is false. A root that is not an array, or any other parse error, is caught and
+    /// returned as (false, null), never thrown.
     /// </summary>
-    public static async Task<(bool ok, List<ProductInfo>? products)> GetProductsListAsync()
+    public static async Task<(bool ok, List<ProductInfo>? products)> GetProductsListAsync(bool light = true)
     {
         if (string.IsNullOrEmpty(BaseUrl)) return (false, null);
         try
         {
-            var response = await GetWithRetryAsync($"{BaseUrl}/api/products?light=1&skip=0&take=20000", 2);
+            var response = await GetWithRetryAsync($"{BaseUrl}/api/products?light={(light ? 1 : 0)}&skip=0&take=20000", 2);
             if (response == null) return (false, null);
             if (response.StatusCode == System.Net.HttpStatusCode.Forbidden) return (false, null);
             if (!response.IsSuccessStatusCode) return (false, null);

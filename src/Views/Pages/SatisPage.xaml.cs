@@ -79,7 +79,7 @@ namespace ElroVio.Views.Pages
             {
                 var (caOk, caList) = await RemoteApiService.GetCarilerAsync();
                 _allCariler = caOk && caList != null ? caList : new List<ElroVio.Data.TedarikciInfo>();
-                var (pOk, pList) = await RemoteApiService.GetProductsListAsync();
+                var (pOk, pList) = await RemoteApiService.GetProductsListAsync(light: false);
                 _allProducts = pOk && pList != null ? pList : new List<ElroVio.Data.ProductInfo>();
                 var (txOk, txList) = await RemoteApiService.GetTaxRatesAsync();
                 _taxRateById = txOk && txList != null ? txList.ToDictionary(t => t.Id, t => t.Rate) : new Dictionary<long, double>();
