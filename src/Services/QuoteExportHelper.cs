@@ -22,7 +22,7 @@ public static class QuoteExportHelper
             pre += ln.SatirToplam;
             var p = ProductHelper.GetById(ln.ProductId);
             if (p == null) continue;
-            items.Add((p, ln.Miktar));
+            items.Add((p with { SatisFiyati = ln.BirimFiyat * (1 - ln.IndirimYuzde / 100.0) }, ln.Miktar));
             // A missing or unknown tax rate counts as 0; a 200 line at rate 18 adds 36.
             var rate = p.VergiOraniId is { } rid && rates.TryGetValue(rid, out var r) ? r : 0;
             tax += ln.SatirToplam * rate / 100.0;

@@ -731,7 +731,7 @@ namespace ElroVio.Views
                             // longer exists are left out of it.
                             var p = ProductHelper.GetById(k.ProductId);
                             if (p != null)
-                                liste.Add((p, k.Miktar));
+                                liste.Add((p with { SatisFiyati = k.BirimFiyat * (1 - k.IndirimYuzde / 100.0) }, k.Miktar));
                         }
 
                         var teklifOzet = TeklifOzetBilgiHesapla();

@@ -56,7 +56,7 @@ public class TeklifTests
     }
 
     [Fact]
-    public void Docx_disa_aktarim_musteriyi_ve_her_kalemi_tasir()
+    public void Docx_disa_aktarim_musteriyi_ve_her_kalemi_teklifin_fiyatiyla_tasir()
     {
         var a = ProductHelper.Add(StokTests.Urun("DOCX-A") with { Marka = "Anahtar", Model = "A1" });
         var b = ProductHelper.Add(StokTests.Urun("DOCX-B") with { Marka = "Priz", Model = "P2" });
@@ -64,11 +64,14 @@ public class TeklifTests
         {
             new SutunAyar(3, "Barkod", SutunBaglantiTipi.Stok_Barkod),
             new SutunAyar(4, "Marka", SutunBaglantiTipi.Stok_Marka),
-            new SutunAyar(2, "Miktar", SutunBaglantiTipi.Stok_Miktar)
+            new SutunAyar(2, "Miktar", SutunBaglantiTipi.Stok_Miktar),
+            new SutunAyar(2, "Fiyat", SutunBaglantiTipi.Stok_Fiyat),
+            new SutunAyar(2, "Toplam", SutunBaglantiTipi.Stok_Toplam)
         });
         var id = TeklifHelper.Add(null, "Belge Müşterisi A.Ş.");
         TeklifHelper.AddLine(id, a, 1, 10);
-        TeklifHelper.AddLine(id, b, 2, 20);
+        // List price 20; the quote's 16 less the line's 10% gives 14,40 a piece and 72,00 for 5.
+        TeklifHelper.AddLine(id, b, 5, 16, 10);
 
         var metin = BelgeMetni(QuoteExportHelper.GenerateBytes(id, "docx")!);
         Assert.Contains("Belge Müşterisi A.Ş.", metin);
@@ -76,6 +79,8 @@ public class TeklifTests
         Assert.Contains("Priz", metin);
         Assert.Contains("DOCX-A", metin);
         Assert.Contains("DOCX-B", metin);
+        Assert.Contains("5,0014,4072,00", metin);
+        Assert.DoesNotContain("100,00", metin);
     }
 
     [Fact]
