@@ -1612,7 +1612,10 @@ namespace ElroVio.Views.Pages
             {
                 try
                 {
-                    if (RemoteApiService.SaveSettingsAsync(
+                    // The fields are read here on the UI thread, and the save runs off it: its awaits
+                    // would otherwise wait for the thread that GetResult blocks.
+                    var alanlar = new[]
+                    {
                         TxtFirmaAdi.Text ?? "",
                         TxtYetkiliKisi.Text ?? "",
                         TxtTelefon.Text ?? "",
@@ -1624,7 +1627,10 @@ namespace ElroVio.Views.Pages
                         TxtFirmaWeb.Text ?? "",
                         TxtFirmaFax.Text ?? "",
                         TxtFirmaIl.Text ?? "",
-                        TxtFirmaIlce.Text ?? "").GetAwaiter().GetResult())
+                        TxtFirmaIlce.Text ?? ""
+                    };
+                    if (Task.Run(() => RemoteApiService.SaveSettingsAsync(alanlar[0], alanlar[1], alanlar[2], alanlar[3], alanlar[4], alanlar[5],
+                        alanlar[6], alanlar[7], alanlar[8], alanlar[9], alanlar[10], alanlar[11])).GetAwaiter().GetResult())
                     {
                         _isDirty = false;
                     }
