@@ -28,10 +28,9 @@ public class LogTests
         {
             var id = ProductHelper.Add(StokTests.Urun("LOG-URUN") with { Marka = "Eski Marka" });
             Assert.Equal("logcu", Son("PRODUCT", "CREATE", "LOG-URUN").Username);
-            ProductHelper.Update(id, StokTests.Urun("LOG-URUN") with { Marka = "Yeni Marka" });
-            var guncelle = Son("PRODUCT", "UPDATE", "LOG-URUN");
-            Assert.Contains("Eski Marka", guncelle.ChangesSummary);
-            Assert.Contains("Yeni Marka", guncelle.ChangesSummary);
+            // No category, unit, supplier or tax rate: an edit of the price names only the price.
+            ProductHelper.Update(id, StokTests.Urun("LOG-URUN") with { Marka = "Eski Marka", SatisFiyati = 25 });
+            Assert.Equal("satis_fiyati: 20 → 25", Son("PRODUCT", "UPDATE", "LOG-URUN").ChangesSummary);
             ProductHelper.Delete(id);
             Assert.Equal("logcu", Son("PRODUCT", "DELETE", "LOG-URUN").Username);
 
