@@ -27,7 +27,7 @@ namespace ElroVio.Services
 
                 if (AppState.IsTrialMode)
                 {
-                    int trialDaysRemaining = SettingsHelper.GetTrialDaysRemaining();
+                    int trialDaysRemaining = TrialStateStore.GetTrialStatus(DeviceId.Get()).RemainingDays;
                     licenseStatus = "Deneme";
                     licenseType = "—";
                     licenseEndDate = trialDaysRemaining > 0

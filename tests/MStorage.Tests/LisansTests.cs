@@ -26,6 +26,21 @@ public class LisansTests
     }
 
     [Fact]
+    public async Task Taze_denemede_ayarlar_denemenin_kalan_gununu_verir()
+    {
+        var adres = await TestSunucusu.AdresAsync();
+        using var http = TestSunucusu.Istemci();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", await TestSunucusu.TokenAsync("denemeci", "Admin"));
+        AppState.IsTrialMode = true;
+        try
+        {
+            var kok = JsonDocument.Parse(await http.GetStringAsync(adres + "/api/settings")).RootElement;
+            Assert.Equal(("Deneme", "14 gün kaldı"), (kok.GetProperty("lisans_durum").GetString(), kok.GetProperty("bitis_tarihi").GetString()));
+        }
+        finally { AppState.IsTrialMode = false; }
+    }
+
+    [Fact]
     public void Suresi_dolmus_deneme_reddedilir()
     {
         var eski = File.Exists(DenemeDosyasi) ? File.ReadAllText(DenemeDosyasi) : null;

@@ -2322,7 +2322,7 @@ namespace ElroVio.Views.Pages
             var gray = new SolidColorBrush(Color.FromRgb(107, 107, 123));
             if (AppState.IsTrialMode)
             {
-                int kalanGun = SettingsHelper.GetTrialDaysRemaining();
+                int kalanGun = TrialStateStore.GetTrialStatus(DeviceId.Get()).RemainingDays;
                 TxtLisansDurum.Text = "Deneme";
                 TxtLisansDurum.Foreground = gray;
                 TxtLisansTipi.Text = "—";
