@@ -114,7 +114,7 @@ public class SatisTests
             Assert.True(listeOk);
             var uzakUrun = Assert.Single(liste!, x => x.Id == p.Id);
             Assert.Equal(new[] { "US-1", "US-2" }, uzakUrun.SeriNumaralari.OrderBy(x => x));
-            Assert.True((await RemoteApiService.StokSatisAsync(p.Id, 1, new List<string> { uzakUrun.SeriNumaralari.Max()! })).ok);
+            Assert.True((await RemoteApiService.StokSatisAsync(p.Id, 1, new List<string> { "US-2" })).ok);
             Assert.True(await RemoteApiService.LogSatisAsync(Sepet(null, "Uzak Müşteri", 0, (p, 1, 40, new[] { "US-2" })), iade: false));
 
             var (ok, fisler) = await RemoteApiService.GetSatisSepetlerAsync(DateTime.Today, DateTime.Today);
