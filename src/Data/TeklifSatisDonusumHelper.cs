@@ -185,13 +185,14 @@ public static class TeklifSatisDonusumHelper
             using var upd = connection.CreateCommand();
             upd.Transaction = tx;
             upd.CommandText =
-                "UPDATE quotes\nSET durum = 'Tamamlandı',\n    tamamlanma_odeme_turu = NULL,\n    cari_id = COALESCE(cari_id, @cari_id),\n    sale_log_id = @sale_log_id\nWHERE id = @id";
+                "UPDATE quotes\nSET durum = 'Tamamlandı',\n    tamamlanma_odeme_turu = NULL,\n    cari_id = COALESCE(cari_id, @cari_id),\n    sale_log_id = @sale_log_id\nWHERE id = @id AND (sale_log_id IS NULL OR sale_log_id <= 0)";
             // COALESCE only fills an empty cari_id. A resolved customer never overwrites one
             // already on the quote.
             upd.AddWithValue("@cari_id", cariId.HasValue && cariId.Value > 0 ? (object)cariId.Value : DBNull.Value);
             upd.AddWithValue("@sale_log_id", saleId.Value);
             upd.AddWithValue("@id", quoteId);
-            // Zero rows means the quote id no longer exists, so the whole sale is rolled back.
+            // Zero rows means the quote id no longer exists or the quote already has a sale, so the
+            // whole sale is rolled back.
             if (upd.ExecuteNonQuery() == 0)
             {
                 tx.Rollback();

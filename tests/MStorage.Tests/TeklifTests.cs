@@ -31,11 +31,13 @@ public class TeklifTests
         TeklifHelper.AddLine(id, a, 3, 100);
         Assert.Equal(new[] { (a, 3d) }, TeklifHelper.GetLines(id).Select(l => (l.ProductId, l.Miktar)));
 
+        var eski = TeklifHelper.GetById(id)!;
         AppState.CurrentUserId = -1;
         AppState.CurrentUsername = "satici";
         try
         {
             Assert.True(TeklifHelper.UpdateDurum(id, "Tamamlandı", null, out var hata, out var satisId), hata);
+            Assert.False(TeklifSatisDonusumHelper.TryCompleteAsSale(id, eski, out _, out _));
             Assert.Equal(7, ProductHelper.GetById(a)!.Miktar);
             Assert.Equal(satisId, (int?)TeklifHelper.GetById(id)!.SaleLogId);
             Assert.Equal(300, SatisSepetRaporHelper.GetSepetByLogId(satisId!.Value)!.GenelToplam);
