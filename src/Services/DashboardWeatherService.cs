@@ -98,16 +98,20 @@ namespace ElroVio.Services
                 if (cur.TryGetProperty("time", out var tm) && tm.ValueKind == JsonValueKind.String)
                 {
                     var ts = tm.GetString();
-                    // A time with no offset is taken as UTC. The result has Kind Utc before it is
-                    // wrapped with a zero offset.
+                    var zoneOffset = root.TryGetProperty("utc_offset_seconds", out var uo) && uo.ValueKind == JsonValueKind.Number
+                        ? TimeSpan.FromSeconds(uo.GetDouble())
+                        : TimeSpan.Zero;
+                    // A time with no offset is wall-clock time in the requested zone; it is
+                    // placed at the zone's reported UTC offset and then converted to UTC.
                     if (!string.IsNullOrEmpty(ts) &&
                         DateTime.TryParse(ts,
                             System.Globalization.CultureInfo.InvariantCulture,
-                            System.Globalization.DateTimeStyles.AssumeUniversal |
-                            System.Globalization.DateTimeStyles.AdjustToUniversal,
+                            System.Globalization.DateTimeStyles.None,
                             out var o))
                     {
-                        obs = new DateTimeOffset(o, TimeSpan.Zero);
+                        obs = (o.Kind == DateTimeKind.Unspecified
+                            ? new DateTimeOffset(o, zoneOffset)
+                            : new DateTimeOffset(o)).ToUniversalTime();
                     }
                     else if (!string.IsNullOrEmpty(ts) &&
                         DateTimeOffset.TryParse(ts,
