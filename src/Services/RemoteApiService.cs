@@ -59,7 +59,15 @@ namespace ElroVio.Services
                 try
                 {
                     using var req = buildRequest();
-                    return await SharedClient.SendAsync(req);
+                    try
+                    {
+                        return await SharedClient.SendAsync(req);
+                    }
+                    finally
+                    {
+                        // The content is shared by every attempt, so it is detached before the request is disposed.
+                        req.Content = null;
+                    }
                 }
                 catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
                 {
