@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -60,11 +61,11 @@ namespace ElroVio.Services
                         // null becomes 1.
                         var miktar = miktarEl.ValueKind == JsonValueKind.Number
                             ? miktarEl.GetDouble()
-                            : double.TryParse(miktarEl.GetString(), out var parsedMiktar) ? parsedMiktar : 1d;
+                            : double.TryParse(miktarEl.GetString()?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedMiktar) ? parsedMiktar : 1d;
                         // An unparsable or null price string becomes 0.
                         var birimFiyat = fiyatEl.ValueKind == JsonValueKind.Number
                             ? fiyatEl.GetDouble()
-                            : double.TryParse(fiyatEl.GetString(), out var parsedFiyat) ? parsedFiyat : 0d;
+                            : double.TryParse(fiyatEl.GetString()?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedFiyat) ? parsedFiyat : 0d;
                         var indirimYuzde = line.TryGetProperty("indirim_yuzde", out var indirimEl) && indirimEl.ValueKind == JsonValueKind.Number
                             ? indirimEl.GetDouble()
                             : 0d;
