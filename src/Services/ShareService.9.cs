@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using ElroVio.Data;
@@ -60,8 +61,8 @@ public partial class ShareService
                     var productId = jPid.GetInt64();
                     // Quantity and price may arrive as numbers or strings; an unparseable quantity
                     // becomes 1 and an unparseable price 0.
-                    double miktar = jMikt.ValueKind == JsonValueKind.Number ? jMikt.GetDouble() : (double.TryParse(jMikt.GetString(), out var pm) ? pm : 1);
-                    double fiyat = jFiy.ValueKind == JsonValueKind.Number ? jFiy.GetDouble() : (double.TryParse(jFiy.GetString(), out var pf) ? pf : 0);
+                    double miktar = jMikt.ValueKind == JsonValueKind.Number ? jMikt.GetDouble() : (double.TryParse(jMikt.GetString()?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out var pm) ? pm : 1);
+                    double fiyat = jFiy.ValueKind == JsonValueKind.Number ? jFiy.GetDouble() : (double.TryParse(jFiy.GetString()?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out var pf) ? pf : 0);
                     double lineDis = item.TryGetProperty("indirim_yuzde", out var jLineDis) && jLineDis.ValueKind == JsonValueKind.Number ? jLineDis.GetDouble() : 0;
                     TeklifHelper.AddLine(id, productId, miktar, fiyat, lineDis);
                     finalLines.Add((productId, miktar, fiyat, lineDis));
