@@ -164,7 +164,17 @@ namespace ElroVio.Services
             }
             // RunAsync is not awaited, so the server keeps running in the background and this
             // method returns at once.
-            _webApp.RunAsync();
+            var started = _webApp;
+            _ = started.RunAsync().ContinueWith(t =>
+            {
+                _ = t.Exception;
+                lock (_lock)
+                {
+                    if (ReferenceEquals(_webApp, started))
+                        _webApp = null;
+                }
+                OnStateChanged?.Invoke();
+            }, TaskContinuationOptions.OnlyOnFaulted);
             OnStateChanged?.Invoke();
             return Task.CompletedTask;
         }
