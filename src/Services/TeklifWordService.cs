@@ -91,7 +91,8 @@ public static class TeklifWordService
                 {
                     var name = Path.GetFileName(file);
                     var target = Path.Combine(dst, name);
-                    File.Copy(file, target, overwrite: false);
+                    if (!File.Exists(target))
+                        File.Copy(file, target, overwrite: false);
                 }
             }
             // The flag is set only after every copy succeeded. Any exception leaves it unset, so
@@ -128,7 +129,8 @@ public static class TeklifWordService
                 {
                     var name = Path.GetFileName(file);
                     var target = Path.Combine(dst, name);
-                    File.Copy(file, target, overwrite: false);
+                    if (!File.Exists(target))
+                        File.Copy(file, target, overwrite: false);
                 }
             }
             SettingsHelper.Set("teklif_migrated_to_data", "1");
