@@ -214,7 +214,8 @@ namespace ElroVio.Views
             }
 
             // TimeSpan.TryParse follows the current culture. "14:30" gives 14 h 30 min.
-            if (!TimeSpan.TryParse(TxtSaat.Text?.Trim(), out var time))
+            if (!TimeSpan.TryParse(TxtSaat.Text?.Trim(), out var time)
+                || time < TimeSpan.Zero || time >= TimeSpan.FromDays(1))
             {
                 MessageBox.Show("Saati 24 saat formatında girin. Örnek: 14:30", "M-Storage", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
