@@ -940,7 +940,8 @@ namespace ElroVio.Views.Pages
 
             // Rows are sent one by one, and an empty serial list is passed as null. On the first
             // failure the method returns false. Stock changes for earlier rows stay in place,
-            // nothing is logged, and the basket is kept.
+            // nothing is logged, and those rows are removed from the basket while the rest is kept.
+            var tamamlanan = new List<TeklifKalemRowItem>();
             foreach (var row in items)
             {
                 bool ok;
@@ -954,6 +955,7 @@ namespace ElroVio.Views.Pages
                         var hataMsg = messageText;
                         if (string.IsNullOrWhiteSpace(hataMsg)) hataMsg = "Bilinmeyen hata";
                         MessageBox.Show((satisMi ? "Satış" : "İade") + " hatası: " + hataMsg, "M-Storage", MessageBoxButton.OK, MessageBoxImage.Error);
+                        foreach (var r in tamamlanan) _sepet.Remove(r);
                         return false;
                     }
                 }
@@ -965,9 +967,11 @@ namespace ElroVio.Views.Pages
                     if (!ok)
                     {
                         MessageBox.Show((satisMi ? "Satış" : "İade") + " sırasında stok güncellenemedi.", "M-Storage", MessageBoxButton.OK, MessageBoxImage.Error);
+                        foreach (var r in tamamlanan) _sepet.Remove(r);
                         return false;
                     }
                 }
+                tamamlanan.Add(row);
             }
 
             // The log is written only after every row succeeded, and before the page reset clears
