@@ -23,6 +23,7 @@ namespace ElroVio.Views.Pages
         private List<TeklifInfo> _allTeklifler = new List<TeklifInfo>();
         private int _currentPage;
         private int _totalTeklifler;
+        private int _filterVersion;
         private const int PageSize = 150;
 
         public TeklifPage()
@@ -67,7 +68,9 @@ namespace ElroVio.Views.Pages
 
             if (AppState.IsRemoteClient)
             {
+                var version = ++_filterVersion;
                 var (ok, rows) = await RemoteApiService.GetQuotesAsync(search, null, null);
+                if (version != _filterVersion) return;
                 var list = ok && rows != null ? rows : new List<(TeklifInfo, TeklifOzetBilgi)>();
                 // Searching is done by the server. Sorting and paging are done here on the full
                 // result. Dates are parsed with the current culture, and unparsable ones become
