@@ -520,7 +520,7 @@ namespace ElroVio.Views
             }
             // The dialog is prefilled from the first selected row. The entered value is applied to
             // every selected row, and a comma is read as a decimal point.
-            var current = selected[0].BirimFiyat.ToString("N2", System.Globalization.CultureInfo.InvariantCulture);
+            var current = selected[0].BirimFiyat.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             var dlg = new InputBoxWindow("Birim fiyat", current) { Owner = this };
             if (dlg.ShowDialog() == true
                 && double.TryParse(dlg.Result?.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var fiyat) && fiyat >= 0)
@@ -546,7 +546,7 @@ namespace ElroVio.Views
                 MessageBox.Show("Miktar değiştirmek için kalem tablosundan en az 1 satır seçin.", "M-Storage", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            var current = selected[0].Miktar.ToString("N2", System.Globalization.CultureInfo.InvariantCulture);
+            var current = selected[0].Miktar.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             var dlg = new InputBoxWindow("Miktar", current) { Owner = this };
             if (dlg.ShowDialog() == true
                 && double.TryParse(dlg.Result?.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var miktar) && miktar > 0)
