@@ -28,10 +28,12 @@ public partial class UrunDuzenleWindow : Window
     private List<CategoryInfo> _allKategoriler = [];
     private List<UnitInfo> _allBirimler = [];
     private List<TaxRateInfo> _allVergiler = [];
+    private readonly ProductInfo _product;
 
     public UrunDuzenleWindow(ProductInfo product)
     {
         ProductId = product.Id;
+        _product = product;
         InitializeComponent();
 
         UrunSeciciAramalari.Ayarla(CmbBirim, CmbTedarikci);
@@ -90,8 +92,7 @@ public partial class UrunDuzenleWindow : Window
             {
                 var (okCat, cats) = await RemoteApiService.GetCategoriesAsync();
                 // The list and the preselection are set only when the call succeeds. After a
-                // failure the selector gets no items, and Save reads its SelectedValue as it
-                // stands.
+                // failure the selector gets no items, and Save keeps the product's existing value.
                 if (okCat && cats != null)
                 {
                     _allKategoriler = cats;
@@ -182,9 +183,16 @@ public partial class UrunDuzenleWindow : Window
             return;
         // The picked file is only previewed here. It is uploaded or saved only in BtnKaydet_Click,
         // so cancelling keeps the old _imagePath.
-        _pendingImageSourcePath = dlg.FileName;
-        ImgUrun.Source = new BitmapImage(new Uri(_pendingImageSourcePath, UriKind.Absolute));
-        TxtGorselYok.Visibility = Visibility.Collapsed;
+        try
+        {
+            ImgUrun.Source = new BitmapImage(new Uri(dlg.FileName, UriKind.Absolute));
+            _pendingImageSourcePath = dlg.FileName;
+            TxtGorselYok.Visibility = Visibility.Collapsed;
+        }
+        catch (Exception)
+        {
+            MessageBox.Show("Görsel açılamadı.", "M-Storage", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private void SeriEkleVeTemizle()
@@ -293,6 +301,16 @@ public partial class UrunDuzenleWindow : Window
         Close();
     }
 
+    private static string? SayiMetniniNormallestir(string? text)
+    {
+        if (text == null) return null;
+        if (text.Contains(',') && text.Contains('.'))
+            return text.LastIndexOf(',') > text.LastIndexOf('.')
+                ? text.Replace(".", "").Replace(",", ".")
+                : text.Replace(",", "");
+        return text.Replace(",", ".");
+    }
+
     internal static long? ToLong(object v)
     {
         if (v == null) return null;
@@ -330,16 +348,16 @@ public partial class UrunDuzenleWindow : Window
         try
         {
             ButtonHelper.StartProcessing(btn);
-            // Commas become dots before parsing with the invariant culture, so "12,5" reads as
-            // 12.5. A value that still fails, such as "1,234.5" (which becomes "1.234.5"), is
-            // silently saved as 0. The same fallback applies to the three fields below.
-            if (!double.TryParse(TxtMiktar.Text?.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var miktar))
+            // When both separators appear, the last one is the decimal mark and the other is
+            // dropped; otherwise commas become dots, so "12,5" reads as 12.5. A value that still
+            // fails is silently saved as 0. The same fallback applies to the three fields below.
+            if (!double.TryParse(SayiMetniniNormallestir(TxtMiktar.Text), NumberStyles.Any, CultureInfo.InvariantCulture, out var miktar))
                 miktar = 0;
-            if (!double.TryParse(TxtMinStok.Text?.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var minStok))
+            if (!double.TryParse(SayiMetniniNormallestir(TxtMinStok.Text), NumberStyles.Any, CultureInfo.InvariantCulture, out var minStok))
                 minStok = 0;
-            if (!double.TryParse(TxtAlisFiyati.Text?.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var alis))
+            if (!double.TryParse(SayiMetniniNormallestir(TxtAlisFiyati.Text), NumberStyles.Any, CultureInfo.InvariantCulture, out var alis))
                 alis = 0;
-            if (!double.TryParse(TxtSatisFiyati.Text?.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var satis))
+            if (!double.TryParse(SayiMetniniNormallestir(TxtSatisFiyati.Text), NumberStyles.Any, CultureInfo.InvariantCulture, out var satis))
                 satis = 0;
 
             // Yeni görsel seçildiyse: sunucuya yükle veya yerelde kaydet
@@ -371,10 +389,11 @@ public partial class UrunDuzenleWindow : Window
             }
 
             // SelectedValue may come back as long, int or string. Any other type becomes null.
-            long? kategoriId = ToLong(CmbKategori.SelectedValue);
-            int? birimId = ToInt(CmbBirim.SelectedValue);
-            long? vergiId = ToLong(CmbVergi.SelectedValue);
-            long? tedarikciId = ToLong(CmbTedarikci.SelectedValue);
+            // A selector whose list never loaded, or loaded empty, keeps the product's existing value.
+            long? kategoriId = _allKategoriler.Count == 0 ? _product.KategoriId : ToLong(CmbKategori.SelectedValue);
+            int? birimId = _allBirimler.Count == 0 ? _product.BirimId : ToInt(CmbBirim.SelectedValue);
+            long? vergiId = _allVergiler.Count == 0 ? _product.VergiOraniId : ToLong(CmbVergi.SelectedValue);
+            long? tedarikciId = _allTedarikciler.Count == 0 ? _product.TedarikciId : ToLong(CmbTedarikci.SelectedValue);
 
             Result = new ProductInsertDto(
                 barkod,
