@@ -89,8 +89,22 @@ namespace ElroVio.Views
                 Title = "Görsel seç"
             };
             if (dlg.ShowDialog() != true) return;
+            BitmapImage bmp;
+            try
+            {
+                bmp = new BitmapImage();
+                bmp.BeginInit();
+                bmp.CacheOption = BitmapCacheOption.OnLoad;
+                bmp.UriSource = new Uri(dlg.FileName, UriKind.Absolute);
+                bmp.EndInit();
+            }
+            catch (Exception)
+            {
+                MessageBox.Show("Görsel açılamadı.", "M-Storage", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             _pendingImageSourcePath = dlg.FileName;
-            ImgUrun.Source = new BitmapImage(new Uri(_pendingImageSourcePath, UriKind.Absolute));
+            ImgUrun.Source = bmp;
             TxtGorselYok.Visibility = Visibility.Collapsed;
         }
 
