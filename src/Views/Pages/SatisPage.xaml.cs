@@ -743,7 +743,7 @@ namespace ElroVio.Views.Pages
             var sel = selected[0];
             // Whether the product has serials is decided from the first checked row only.
             bool seriNumarali = _allProducts.FirstOrDefault(p => p.Id == sel.ProductId)?.SeriNumaralari?.Count > 0;
-            var w = new InputBoxWindow("Miktar", sel.Miktar.ToString("N2", CultureInfo.InvariantCulture)) { Owner = Window.GetWindow(this) };
+            var w = new InputBoxWindow("Miktar", sel.Miktar.ToString("F2", CultureInfo.InvariantCulture)) { Owner = Window.GetWindow(this) };
             if (w.ShowDialog() != true || string.IsNullOrWhiteSpace(w.Result)) return;
             // A comma is accepted as the decimal separator. Zero, negative and unparsable values
             // are rejected.
@@ -822,7 +822,7 @@ namespace ElroVio.Views.Pages
             var sel = selected[0];
             // The first checked row supplies the starting value. Zero is allowed, and an invalid
             // or negative input is ignored without a message.
-            var w = new InputBoxWindow("Birim fiyat", sel.BirimFiyat.ToString("N2", CultureInfo.InvariantCulture)) { Owner = Window.GetWindow(this) };
+            var w = new InputBoxWindow("Birim fiyat", sel.BirimFiyat.ToString("F2", CultureInfo.InvariantCulture)) { Owner = Window.GetWindow(this) };
             if (w.ShowDialog() != true || string.IsNullOrWhiteSpace(w.Result)) return;
             if (double.TryParse(w.Result.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var v) && v >= 0)
                 foreach (var k in selected)
