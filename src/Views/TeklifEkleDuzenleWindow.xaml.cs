@@ -523,7 +523,7 @@ namespace ElroVio.Views
             var current = selected[0].BirimFiyat.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             var dlg = new InputBoxWindow("Birim fiyat", current) { Owner = this };
             if (dlg.ShowDialog() == true
-                && double.TryParse(dlg.Result?.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var fiyat) && fiyat >= 0)
+                && double.TryParse(UrunDuzenleWindow.SayiMetniniNormallestir(dlg.Result), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var fiyat) && fiyat >= 0)
             {
                 // Zero is an accepted price, but Miktar below requires a quantity above zero.
                 foreach (var row in selected) row.BirimFiyat = fiyat;
@@ -549,7 +549,7 @@ namespace ElroVio.Views
             var current = selected[0].Miktar.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             var dlg = new InputBoxWindow("Miktar", current) { Owner = this };
             if (dlg.ShowDialog() == true
-                && double.TryParse(dlg.Result?.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var miktar) && miktar > 0)
+                && double.TryParse(UrunDuzenleWindow.SayiMetniniNormallestir(dlg.Result), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var miktar) && miktar > 0)
             {
                 foreach (var row in selected) row.Miktar = miktar;
             }

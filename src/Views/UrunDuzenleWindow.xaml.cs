@@ -301,7 +301,7 @@ public partial class UrunDuzenleWindow : Window
         Close();
     }
 
-    private static string? SayiMetniniNormallestir(string? text)
+    internal static string? SayiMetniniNormallestir(string? text)
     {
         if (text == null) return null;
         if (text.Contains(',') && text.Contains('.'))

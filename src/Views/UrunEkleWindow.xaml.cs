@@ -223,18 +223,18 @@ namespace ElroVio.Views
             {
                 ButtonHelper.StartProcessing(btn);
 
-                // A comma is read as the decimal point, so "12,5" gives 12.5. Empty or unparsable
-                // text becomes 0 rather than blocking the save.
-                var miktar = double.TryParse(TxtMiktar.Text?.Replace(",", "."),
+                // A comma is read as the decimal point, so "12,5" gives 12.5, and "1.234,5" gives 1234.5.
+                // Empty or unparsable text becomes 0 rather than blocking the save.
+                var miktar = double.TryParse(UrunDuzenleWindow.SayiMetniniNormallestir(TxtMiktar.Text),
                     System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.InvariantCulture, out var m) ? m : 0;
-                var minStok = double.TryParse(TxtMinStok.Text?.Replace(",", "."),
+                var minStok = double.TryParse(UrunDuzenleWindow.SayiMetniniNormallestir(TxtMinStok.Text),
                     System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.InvariantCulture, out var ms) ? ms : 0;
-                var alis = double.TryParse(TxtAlisFiyati.Text?.Replace(",", "."),
+                var alis = double.TryParse(UrunDuzenleWindow.SayiMetniniNormallestir(TxtAlisFiyati.Text),
                     System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.InvariantCulture, out var a) ? a : 0;
-                var satis = double.TryParse(TxtSatisFiyati.Text?.Replace(",", "."),
+                var satis = double.TryParse(UrunDuzenleWindow.SayiMetniniNormallestir(TxtSatisFiyati.Text),
                     System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.InvariantCulture, out var s) ? s : 0;
 

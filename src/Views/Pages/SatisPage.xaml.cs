@@ -824,7 +824,7 @@ namespace ElroVio.Views.Pages
             // or negative input is ignored without a message.
             var w = new InputBoxWindow("Birim fiyat", sel.BirimFiyat.ToString("F2", CultureInfo.InvariantCulture)) { Owner = Window.GetWindow(this) };
             if (w.ShowDialog() != true || string.IsNullOrWhiteSpace(w.Result)) return;
-            if (double.TryParse(w.Result.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var v) && v >= 0)
+            if (double.TryParse(UrunDuzenleWindow.SayiMetniniNormallestir(w.Result), NumberStyles.Any, CultureInfo.InvariantCulture, out var v) && v >= 0)
                 foreach (var k in selected)
                     k.BirimFiyat = v;
         }
