@@ -329,7 +329,7 @@ public static class TeklifWordService
 
         // 19 × 567 = 10773. Integer division spreads it evenly, e.g. four columns of 2693 each,
         // 10772 in total.
-        const int tableW = (int)(IcerikGenislikCm * 567);
+        const int tableW = (int)(IcerikGenislikCm * CmToTwips);
         int w = tableW / Math.Max(1, n);
         var grid = new TableGrid();
         for (int i = 0; i < n; i++)
