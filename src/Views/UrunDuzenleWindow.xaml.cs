@@ -389,7 +389,8 @@ public partial class UrunDuzenleWindow : Window
             }
 
             // SelectedValue may come back as long, int or string. Any other type becomes null.
-            // A selector whose list never loaded, or loaded empty, keeps the product's existing value.
+            // A selector whose list never loaded, or loaded empty, keeps the product's existing
+            // value.
             long? kategoriId = _allKategoriler.Count == 0 ? _product.KategoriId : ToLong(CmbKategori.SelectedValue);
             int? birimId = _allBirimler.Count == 0 ? _product.BirimId : ToInt(CmbBirim.SelectedValue);
             long? vergiId = _allVergiler.Count == 0 ? _product.VergiOraniId : ToLong(CmbVergi.SelectedValue);

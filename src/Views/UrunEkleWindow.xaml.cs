@@ -223,8 +223,8 @@ namespace ElroVio.Views
             {
                 ButtonHelper.StartProcessing(btn);
 
-                // A comma is read as the decimal point, so "12,5" gives 12.5, and "1.234,5" gives 1234.5.
-                // Empty or unparsable text becomes 0 rather than blocking the save.
+                // A comma is read as the decimal point, so "12,5" gives 12.5 and "1.234,5" gives
+                // 1234.5. Empty or unparsable text becomes 0 rather than blocking the save.
                 var miktar = double.TryParse(UrunDuzenleWindow.SayiMetniniNormallestir(TxtMiktar.Text),
                     System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.InvariantCulture, out var m) ? m : 0;
