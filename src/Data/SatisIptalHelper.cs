@@ -92,13 +92,24 @@ WHERE id = @id AND action_type = 'CREATE' AND entity_type = 'SALE'";
         // being returned.
         if (kalemler.Count == 0) return (false, "Satış kalemleri okunamadı; iptal edilemedi.");
 
-        // Stock is returned before and outside the transaction below, so items returned here stay
-        // returned if a later item or the record deletion fails.
+        // Stock is returned before and outside the transaction below. If a later item or the
+        // record deletion fails, the items returned so far are taken out again, so a retry does
+        // not return the same stock twice.
+        int iadeEdilen = 0;
+        void IadeleriGeriAl()
+        {
+            foreach (var k in kalemler.Take(iadeEdilen))
+                ProductHelper.StokSatis(k.ProductId, k.Miktar, k.SeriNumaralari.Count > 0 ? k.SeriNumaralari : null);
+        }
         foreach (var k in kalemler)
         {
             // An empty serial list is passed as null rather than as an empty list.
             if (!ProductHelper.StokIade(k.ProductId, k.Miktar, k.SeriNumaralari.Count > 0 ? k.SeriNumaralari : null))
+            {
+                IadeleriGeriAl();
                 return (false, $"Stok geri alınamadı (ürün #{k.ProductId}). İptal yarıda kaldı; kaydı kontrol edin.");
+            }
+            iadeEdilen++;
         }
 
         var satisLogId = logId;
@@ -138,10 +149,11 @@ WHERE id = @id AND action_type = 'CREATE' AND entity_type = 'SALE'";
 
                     var affected = cmd.ExecuteNonQuery();
                     // No matching log row means the payment deletions and quote unlinks are rolled
-                    // back, but the stock returned above stays.
+                    // back, and the stock returned above is taken out again.
                     if (affected == 0)
                     {
                         tx.Rollback();
+                        IadeleriGeriAl();
                         return (false, "Satış logu silinemedi (kayıt bulunamadı).");
                     }
                 }
@@ -157,6 +169,7 @@ WHERE id = @id AND action_type = 'CREATE' AND entity_type = 'SALE'";
         }
         catch (Exception ex)
         {
+            IadeleriGeriAl();
             return (false, "Satış kaydı silinirken hata: " + ex.Message);
         }
 

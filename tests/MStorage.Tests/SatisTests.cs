@@ -86,6 +86,16 @@ public class SatisTests
         Assert.Null(CariEkstreHelper.GetById(cari, tahsilat));
         Assert.Null(SatisSepetRaporHelper.GetSepetByLogId(logId));
         Assert.False(SatisIptalHelper.IptalEt(logId).success);
+
+        // A later line that cannot be returned (its product was deleted) stops the cancellation,
+        // and a retry returns the earlier line's stock no second time.
+        var a = ProductHelper.GetById(ProductHelper.Add(StokTests.Urun("IPT-A", 5)))!;
+        var b = ProductHelper.GetById(ProductHelper.Add(StokTests.Urun("IPT-B", 1, "IB-1")))!;
+        var yarim = Sat(null, "Perakende", 0, (a, 2, 10, Array.Empty<string>()), (b, 1, 10, new[] { "IB-1" }));
+        Assert.True(ProductHelper.Delete(b.Id));
+        Assert.False(SatisIptalHelper.IptalEt(yarim).success);
+        Assert.False(SatisIptalHelper.IptalEt(yarim).success);
+        Assert.Equal(3, ProductHelper.GetById(a.Id)!.Miktar);
     }
 
     [Fact]
