@@ -109,8 +109,7 @@ namespace ElroVio.Services
                         ? pg.Port.ToString(System.Globalization.CultureInfo.InvariantCulture)
                         : "",
                     database_pg_database = pg.Database ?? "",
-                    database_pg_username = pg.Username ?? "",
-                    database_pg_password = pg.Password ?? ""
+                    database_pg_username = pg.Username ?? ""
                 };
                 return Results.Json(settings);
             });

@@ -36,6 +36,7 @@ public class LisansTests
         {
             var kok = JsonDocument.Parse(await http.GetStringAsync(adres + "/api/settings")).RootElement;
             Assert.Equal(("Deneme", "14 gün kaldı"), (kok.GetProperty("lisans_durum").GetString(), kok.GetProperty("bitis_tarihi").GetString()));
+            Assert.False(kok.TryGetProperty("database_pg_password", out _));
         }
         finally { AppState.IsTrialMode = false; }
     }
