@@ -631,6 +631,19 @@ ORDER BY ql.id";
             cmd.AddWithValue("@id", lineId);
             return cmd.ExecuteNonQuery() > 0;
         }
+
+        /// <summary>
+        /// Puts a quote's earlier header and lines back when an edit fails after its old lines
+        /// were deleted, so the quote is not left half-written.
+        /// </summary>
+        public static void EskiHalineDondur(long id, TeklifInfo eski, List<TeklifLineInfo> eskiSatirlar)
+        {
+            foreach (var added in GetLines(id))
+                DeleteLine(added.Id);
+            foreach (var old in eskiSatirlar)
+                AddLine(id, old.ProductId, old.Miktar, old.BirimFiyat, old.IndirimYuzde);
+            Update(id, eski.CariId, eski.MusteriAdi, eski.GenelIndirimTutar, eski.GenelIndirimYuzde, eski.KdvDahil);
+        }
         
         /// <summary>Satırlardan toplamları hesapla (kalem vergi oranına göre KDV)</summary>
         private static (double AraToplam, double KdvTutari, double ToplamMatrah, double IndirimTutar, double Iskonto) HesaplaToplamlar(

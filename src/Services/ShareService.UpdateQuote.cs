@@ -46,27 +46,38 @@ public partial class ShareService
             var oldLines = TeklifHelper.GetLines(id);
             if (!TeklifHelper.Update(id, cariId, musteriAdi, genelIndirimTutar, genelIndirimYuzde, kdvDahil))
                 return Results.Json(new { ok = false, error = "Güncellenemedi" });
-            // Every stored line is deleted before the request's lines are added, so a missing or
-            // empty "lines" array leaves the quote with no lines.
-            foreach (var existing in TeklifHelper.GetLines(id))
-                TeklifHelper.DeleteLine(existing.Id);
             var finalLines = new List<(long ProductId, double Miktar, double BirimFiyat, double IndirimYuzde)>();
-            if (root.TryGetProperty("lines", out var jLines) && jLines.ValueKind == JsonValueKind.Array)
+            try
             {
-                foreach (var item in jLines.EnumerateArray())
+                // Every stored line is deleted before the request's lines are added, so a missing
+                // or empty "lines" array leaves the quote with no lines.
+                foreach (var existing in TeklifHelper.GetLines(id))
+                    TeklifHelper.DeleteLine(existing.Id);
+                if (root.TryGetProperty("lines", out var jLines) && jLines.ValueKind == JsonValueKind.Array)
                 {
-                    // An item lacking product_id, miktar or birim_fiyat is skipped without error.
-                    if (!item.TryGetProperty("product_id", out var jPid) || !item.TryGetProperty("miktar", out var jMikt) || !item.TryGetProperty("birim_fiyat", out var jFiy))
-                        continue;
-                    var productId = jPid.GetInt64();
-                    // Quantity and price may arrive as numbers or strings; an unparseable quantity
-                    // becomes 1 and an unparseable price 0.
-                    double miktar = jMikt.ValueKind == JsonValueKind.Number ? jMikt.GetDouble() : (double.TryParse(jMikt.GetString()?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out var pm) ? pm : 1);
-                    double fiyat = jFiy.ValueKind == JsonValueKind.Number ? jFiy.GetDouble() : (double.TryParse(jFiy.GetString()?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out var pf) ? pf : 0);
-                    double lineDis = item.TryGetProperty("indirim_yuzde", out var jLineDis) && jLineDis.ValueKind == JsonValueKind.Number ? jLineDis.GetDouble() : 0;
-                    TeklifHelper.AddLine(id, productId, miktar, fiyat, lineDis);
-                    finalLines.Add((productId, miktar, fiyat, lineDis));
+                    foreach (var item in jLines.EnumerateArray())
+                    {
+                        // An item lacking product_id, miktar or birim_fiyat is skipped without
+                        // error.
+                        if (!item.TryGetProperty("product_id", out var jPid) || !item.TryGetProperty("miktar", out var jMikt) || !item.TryGetProperty("birim_fiyat", out var jFiy))
+                            continue;
+                        var productId = jPid.GetInt64();
+                        // Quantity and price may arrive as numbers or strings; an unparseable
+                        // quantity becomes 1 and an unparseable price 0.
+                        double miktar = jMikt.ValueKind == JsonValueKind.Number ? jMikt.GetDouble() : (double.TryParse(jMikt.GetString()?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out var pm) ? pm : 1);
+                        double fiyat = jFiy.ValueKind == JsonValueKind.Number ? jFiy.GetDouble() : (double.TryParse(jFiy.GetString()?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out var pf) ? pf : 0);
+                        double lineDis = item.TryGetProperty("indirim_yuzde", out var jLineDis) && jLineDis.ValueKind == JsonValueKind.Number ? jLineDis.GetDouble() : 0;
+                        TeklifHelper.AddLine(id, productId, miktar, fiyat, lineDis);
+                        finalLines.Add((productId, miktar, fiyat, lineDis));
+                    }
                 }
+            }
+            catch
+            {
+                // A line that cannot be read or stored puts the old header and lines back before
+                // the error reply.
+                TeklifHelper.EskiHalineDondur(id, oldTeklif, oldLines);
+                throw;
             }
             if (oldTeklif != null && oldLines != null)
                 TeklifHelper.LogTeklifGuncellendi(id, oldTeklif, oldLines, cariId, musteriAdi, genelIndirimTutar, genelIndirimYuzde, kdvDahil, finalLines);

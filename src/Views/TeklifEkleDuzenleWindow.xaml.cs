@@ -702,8 +702,18 @@ namespace ElroVio.Views
                     {
                         teklifId = TeklifHelper.Add(cariId, musteri, _genelIndirimTutar, _genelIndirimYuzde, ShowKdvDahil);
                     }
-                    foreach (var k in _kalemler)
-                        TeklifHelper.AddLine(teklifId, k.ProductId, k.Miktar, k.BirimFiyat, k.IndirimYuzde);
+                    try
+                    {
+                        foreach (var k in _kalemler)
+                            TeklifHelper.AddLine(teklifId, k.ProductId, k.Miktar, k.BirimFiyat, k.IndirimYuzde);
+                    }
+                    catch when (onceki != null && oncekiLines != null)
+                    {
+                        // A line that cannot be stored puts the old header and lines back before
+                        // the error is shown.
+                        TeklifHelper.EskiHalineDondur(teklifId, onceki, oncekiLines);
+                        throw;
+                    }
 
                     // Log kaydı: teklif oluşturuldu / güncellendi (detaylı satır satır)
                     var yeniSatirlarLog = _kalemler.Select(k => (k.ProductId, k.Miktar, k.BirimFiyat, k.IndirimYuzde)).ToList();

@@ -97,6 +97,10 @@ public class TeklifTests
             var (ok, id, hata) = await RemoteApiService.AddQuoteAsync(null, "Uzak Teklif Müşterisi", 0, 0, false, new() { (p, 2, 30, 0) });
             Assert.True(ok, hata);
             Assert.True((await RemoteApiService.UpdateQuoteAsync(id!.Value, null, "Uzak Teklif Müşterisi", 0, 0, false, new() { (p, 4, 30, 10) })).ok);
+            // A line whose product is gone fails the update and keeps the stored quote as it was.
+            var silinen = ProductHelper.Add(StokTests.Urun("UZAK-SIL"));
+            Assert.True(ProductHelper.Delete(silinen));
+            Assert.False((await RemoteApiService.UpdateQuoteAsync(id.Value, null, "Başka Müşteri", 0, 0, false, new() { (p, 5, 30, 0), (silinen, 1, 1, 0) })).ok);
 
             var (okD, teklif, satirlar) = await RemoteApiService.GetTeklifAsync(id.Value);
             Assert.True(okD);
