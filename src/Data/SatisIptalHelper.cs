@@ -99,7 +99,7 @@ WHERE id = @id AND action_type = 'CREATE' AND entity_type = 'SALE'";
         void IadeleriGeriAl()
         {
             foreach (var k in kalemler.Take(iadeEdilen))
-                ProductHelper.StokSatis(k.ProductId, k.Miktar, k.SeriNumaralari.Count > 0 ? k.SeriNumaralari : null);
+                ProductHelper.StokSatis(k.ProductId, k.Miktar, k.SeriNumaralari);
         }
         foreach (var k in kalemler)
         {
